@@ -108,7 +108,7 @@ public class ChatPanel : ComponentBase, IDisposable
     {
         _fileSelectedSubscription = EventAggregator
             .GetEvent<Events.FileSelectedEvent>()
-            .Subscribe(OnFileSelected, ThreadOption.UiThread, true,
+            .Subscribe(OnFileSelected, ThreadOption.UIThread, true,
                 e => e.Path.RepositoryId == Context.RepositoryId);
     }
 

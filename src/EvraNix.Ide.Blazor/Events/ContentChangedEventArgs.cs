@@ -9,7 +9,7 @@ public record ContentChangedEventArgs(GitPath Path, string Content);
 /// </summary>
 public class FileSavedEvent
 {
-    public GitPath Path { get; init; } = null!;
+    public GitPath Path { get; init; }
 }
 
 /// <summary>
@@ -17,7 +17,7 @@ public class FileSavedEvent
 /// </summary>
 public class FileSelectedEvent
 {
-    public GitPath Path { get; init; } = null!;
+    public GitPath Path { get; init; }
 }
 
 /// <summary>

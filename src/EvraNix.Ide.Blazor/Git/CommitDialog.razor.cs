@@ -672,7 +672,7 @@ public class CommitDialog : ComponentBase
         MudDialog.Cancel();
     }
 
-    private Color GetStatusColor(GitFileStatus status) => status switch
+    internal static Color GetStatusColor(GitFileStatus status) => status switch
     {
         GitFileStatus.Modified => Color.Warning,
         GitFileStatus.Added => Color.Success,
@@ -682,7 +682,7 @@ public class CommitDialog : ComponentBase
         _ => Color.Default
     };
 
-    private string GetStatusText(GitFileStatus status) => status switch
+    internal static string GetStatusText(GitFileStatus status) => status switch
     {
         GitFileStatus.Modified => "M",
         GitFileStatus.Added => "A",

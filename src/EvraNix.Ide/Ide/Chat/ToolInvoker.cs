@@ -1,0 +1,45 @@
+using System.Diagnostics;
+using System.Text.Json;
+using EvraNix.Ide.Chat.Tools;
+using MicroPlumberd;
+using Microsoft.Extensions.AI;
+
+namespace EvraNix.Ide.Chat;
+
+/// <summary>Who asked for a tool call: the chat (or "manual"), the answer it belongs to, and the source ("chat" or "manual").</summary>
+public sealed record ToolInvocationContext(string ChatId, string? MessageId, string Source);
+
+public interface IToolInvoker
+{
+    Task<object?> InvokeAsync(string toolName, IDictionary<string, object?> arguments, ToolInvocationContext context, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Runs one registered tool, times it and records the invocation with its result or error.</summary>
+public sealed class ToolInvoker(AiToolRegistry registry, IPlumberInstance plumber) : IToolInvoker
+{
+    public async Task<object?> InvokeAsync(string toolName, IDictionary<string, object?> arguments, ToolInvocationContext context, CancellationToken cancellationToken = default)
+    {
+        var function = registry.Functions.FirstOrDefault(f => f.Name == toolName)
+            ?? throw new InvalidOperationException($"Unknown tool '{toolName}'");
+        var recorded = arguments.ToDictionary(a => a.Key, a => a.Value?.ToString() ?? "null");
+        var timer = Stopwatch.StartNew();
+        object? result;
+        try
+        {
+            result = await function.InvokeAsync(new AIFunctionArguments(arguments), cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            await Record(new ToolInvocationInfo { ToolName = toolName, Arguments = recorded, Error = ex.Message, Duration = timer.Elapsed, Timestamp = DateTimeOffset.Now });
+            throw;
+        }
+        await Record(new ToolInvocationInfo
+        {
+            ToolName = toolName, Arguments = recorded, Duration = timer.Elapsed, Timestamp = DateTimeOffset.Now,
+            Result = result as string ?? JsonSerializer.Serialize(result)
+        });
+        return result;
+
+        Task Record(ToolInvocationInfo info) => plumber.AppendEvent(new ToolInvoked { Context = context, Invocation = info }, context.ChatId);
+    }
+}

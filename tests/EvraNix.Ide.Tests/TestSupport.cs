@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using EvraNix.Ide.App;
+using EvraNix.Ide.Repositories;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+
+namespace EvraNix.Ide.Tests;
+
+/// <summary>A temporary folder that is removed when the test ends.</summary>
+public sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("evranix-").FullName;
+
+    public string Write(string relative, string content)
+    {
+        var file = System.IO.Path.Combine(Path, relative);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, content);
+        return file;
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, true); } catch (IOException) { }
+    }
+}
+
+public static class Git
+{
+    public static string Run(string folder, params string[] args)
+    {
+        var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in (string[])["-C", folder, "-c", "user.name=Test", "-c", "user.email=test@example.com", .. args])
+            start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"git {string.Join(' ', args)}: {error}");
+        return output;
+    }
+
+    /// <summary>A repository in the folder with the files committed, and a bare origin beside the workspace when asked.</summary>
+    public static string CreateRepository(string workspace, string name, Dictionary<string, string> files, string? origin = null)
+    {
+        var folder = Path.Combine(workspace, name);
+        Directory.CreateDirectory(folder);
+        Run(folder, "init", "-q", "-b", "main");
+        foreach (var (file, content) in files)
+        {
+            var path = Path.Combine(folder, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, content);
+        }
+        Run(folder, "add", "-A");
+        Run(folder, "commit", "-q", "-m", "Initial commit");
+        if (origin != null)
+        {
+            Run(workspace, "init", "-q", "--bare", origin);
+            Run(folder, "remote", "add", "origin", origin);
+        }
+        return folder;
+    }
+}
+
+/// <summary>A bUnit context with the app's own services over a temporary workspace and index.</summary>
+public class IdeTestContext : BunitContext
+{
+    public TempFolder Temp { get; } = new();
+    public string Workspace { get; }
+
+    public IdeTestContext()
+    {
+        Workspace = Directory.CreateDirectory(Path.Combine(Temp.Path, "workspace")).FullName;
+        Services.AddIdeApp(Workspace, Path.Combine(Temp.Path, "index.db"));
+        JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public async Task<GitRepositoryEntity> AddRepositoryAsync(string name, Dictionary<string, string> files, bool withOrigin = false)
+    {
+        var folder = Git.CreateRepository(Workspace, name, files, withOrigin ? Path.Combine(Temp.Path, name + "-origin.git") : null);
+        return await Get<GitRepositoryReadModel>().AddAsync(folder);
+    }
+
+    /// <summary>Renders the MudBlazor providers that dialogs, popovers and snackbars need.</summary>
+    public IRenderedComponent<MudDialogProvider> RenderProviders()
+    {
+        Render<MudPopoverProvider>();
+        Render<MudSnackbarProvider>();
+        return Render<MudDialogProvider>();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Temp.Dispose();
+    }
+}
