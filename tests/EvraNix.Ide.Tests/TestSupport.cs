@@ -75,6 +75,7 @@ public class IdeTestContext : BunitContext
         Workspace = Directory.CreateDirectory(Path.Combine(Temp.Path, "workspace")).FullName;
         Services.AddIdeApp(Workspace, Path.Combine(Temp.Path, "index.db"));
         JSInterop.Mode = JSRuntimeMode.Loose;
+        SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("Server", true));
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
@@ -93,9 +94,15 @@ public class IdeTestContext : BunitContext
         return Render<MudDialogProvider>();
     }
 
+    // MudBlazor's services only dispose asynchronously.
     protected override void Dispose(bool disposing)
     {
-        base.Dispose(disposing);
+        if (!disposing)
+        {
+            base.Dispose(false);
+            return;
+        }
+        DisposeAsync().AsTask().GetAwaiter().GetResult();
         Temp.Dispose();
     }
 }
