@@ -74,9 +74,13 @@ public class IdeTestContext : BunitContext
     {
         Workspace = Directory.CreateDirectory(Path.Combine(Temp.Path, "workspace")).FullName;
         Services.AddIdeApp(Workspace, Path.Combine(Temp.Path, "index.db"));
+        ConfigureServices(Services);
         JSInterop.Mode = JSRuntimeMode.Loose;
         SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("Server", true));
     }
+
+    /// <summary>Replaces services before anything is resolved.</summary>
+    protected virtual void ConfigureServices(IServiceCollection services) { }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 

@@ -40,6 +40,9 @@ public class RepositoryEditor : ComponentBase, IDisposable, IRepositoryEditorAct
     private IChatReadModel ChatModel { get; set; } = null!;
 
     [Inject]
+    private TokenUsageReadModel UsageModel { get; set; } = null!;
+
+    [Inject]
     private EvraNix.Ide.Repositories.GitRepositoryReadModel RepositoryModel { get; set; } = null!;
 
     [Inject]
@@ -291,6 +294,13 @@ public class RepositoryEditor : ComponentBase, IDisposable, IRepositoryEditorAct
             .GetEvent<FileSelectedEvent>()
             .Subscribe(OnFileSelectedEvent, ThreadOption.UIThread, true,
                 e => e.Path.RepositoryId == RepositoryId);
+        UsageModel.OnUsageChanged += OnUsageChanged;
+    }
+
+    private void OnUsageChanged(GitRepositoryId repositoryId)
+    {
+        if (repositoryId == RepositoryId)
+            InvokeAsync(StateHasChanged);
     }
 
     protected override void OnParametersSet()
@@ -389,5 +399,6 @@ public class RepositoryEditor : ComponentBase, IDisposable, IRepositoryEditorAct
     public void Dispose()
     {
         _fileSelectedSubscription?.Dispose();
+        UsageModel.OnUsageChanged -= OnUsageChanged;
     }
 }
