@@ -136,6 +136,7 @@ public class ChatTests : IdeTestContext
         var explorer = Render<AiToolsExplorer>(p => p.Add(e => e.ChatId, "manual"));
 
         explorer.FindAll("button").Last(b => b.TextContent.Contains("Invoke")).Click();
+        provider.WaitForState(() => provider.FindComponents<InvokeToolDialog>().Count == 1);
         var dialog = provider.FindComponent<InvokeToolDialog>();
         Assert.Contains("The repository's name", dialog.Markup);
         await dialog.InvokeAsync(() => dialog.FindComponents<MudTextField<string>>()[0].Instance.ValueChanged.InvokeAsync("demo"));

@@ -126,12 +126,14 @@ public class GitTests : IdeTestContext
         Git.Run(repo.LocalPath!, "commit", "-qam", "Second");
         var history = Render<CommitHistory>(p => p.Add(c => c.RepositoryId, repo.Id).Add(c => c.LocalPath, (string)repo.LocalPath!));
         history.WaitForAssertion(() => Assert.Empty(history.FindAll(".mud-progress-linear")));
+        history.WaitForIdle();
 
         history.FindAll("button[title='Revert this commit']")[0].Click();
         history.WaitForAssertion(() => Assert.Contains("Revert \"Second\"", history.Markup));
         Assert.Equal("# Demo\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
 
         history.WaitForAssertion(() => Assert.Empty(history.FindAll(".mud-progress-linear")));
+        history.WaitForIdle();
         File.WriteAllText(Path.Combine(repo.LocalPath!, "README.md"), "dirty");
         File.WriteAllText(Path.Combine(repo.LocalPath!, "untracked.txt"), "x");
         history.FindAll("button").First(b => b.TextContent.Contains("Discard All")).Click();

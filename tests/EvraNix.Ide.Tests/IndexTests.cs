@@ -79,9 +79,10 @@ public class IndexTests : IdeTestContext
     {
         CreateLibraryRepository();
         var provider = RenderProviders();
-        var page = Render<HelpPage>();
+        var page = Render<HelpPage>().WaitForIdle();
 
         page.FindAll("button").First(b => b.TextContent.Contains("Index Folder")).Click();
+        provider.WaitForState(() => provider.FindComponents<InputDialog>().Count == 1);
         var input = provider.FindComponent<InputDialog>();
         await input.InvokeAsync(() => input.FindComponent<MudTextField<string>>().Instance.ValueChanged.InvokeAsync(Workspace));
         provider.FindAll("button").First(b => b.TextContent.Contains("OK")).Click();
@@ -96,8 +97,8 @@ public class IndexTests : IdeTestContext
         Assert.EndsWith("/help/Lib.Greeter", Get<NavigationManager>().Uri);
         Assert.Equal("greet-method", page.FindComponent<HelpContentViewer>().Instance.ScrollToAnchor);
 
-        page.FindAll("button").First(b => b.TextContent.Contains("Truncate Index")).Click();
-        provider.FindAll("button").First(b => b.TextContent.Contains("Truncate")).Click();
+        page.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Truncate Index")).Click();
+        provider.WaitForAssertion(() => provider.FindAll("button").First(b => b.TextContent.Contains("Truncate")).Click());
         page.WaitForAssertion(() => Assert.Contains("Index truncated.", page.Markup));
         Assert.Contains("0 types", page.Markup);
     }
@@ -238,7 +239,7 @@ public class IndexTests : IdeTestContext
         panel.WaitForAssertion(() => Assert.Contains("src/Lib/Greeter.cs", panel.Markup), TimeSpan.FromSeconds(5));
         panel.WaitForAssertion(() => Assert.Contains("Indexed 1/1 projects", panel.Markup), TimeSpan.FromSeconds(15));
         Assert.Single(Get<SymbolIndexDb>().LookupByFullName("Lib.Later"));
-        panel.FindAll("button").First(b => b.TextContent.Contains("Stop")).Click();
-        Assert.False(Get<CSharpIndexingService>().IsWatching);
+        panel.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Stop")).Click();
+        panel.WaitForAssertion(() => Assert.False(Get<CSharpIndexingService>().IsWatching));
     }
 }

@@ -76,6 +76,7 @@ public class IdeTestContext : BunitContext
         Services.AddIdeApp(Workspace, Path.Combine(Temp.Path, "index.db"));
         ConfigureServices(Services);
         JSInterop.Mode = JSRuntimeMode.Loose;
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         SetRendererInfo(new Microsoft.AspNetCore.Components.RendererInfo("Server", true));
     }
 
@@ -108,5 +109,20 @@ public class IdeTestContext : BunitContext
         }
         DisposeAsync().AsTask().GetAwaiter().GetResult();
         Temp.Dispose();
+    }
+}
+
+public static class RenderedComponentExtensions
+{
+    /// <summary>Waits until the component has stopped rendering, so that a click finds the handlers of its last render.</summary>
+    public static IRenderedComponent<T> WaitForIdle<T>(this IRenderedComponent<T> component) where T : Microsoft.AspNetCore.Components.IComponent
+    {
+        int renders;
+        do
+        {
+            renders = component.RenderCount;
+            Thread.Sleep(150);
+        } while (renders != component.RenderCount);
+        return component;
     }
 }

@@ -56,7 +56,8 @@ public sealed class CSharpLanguageService(IRoslynProjectManager projects) : ICSh
         if (symbol == null)
             return null;
         var summary = Summary(symbol);
-        return new HoverResultDto($"```csharp\n{symbol.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat)}\n```" +
+        var display = symbol is INamedTypeSymbol type ? $"{type.TypeKind.ToString().ToLowerInvariant()} {type.ToDisplayString()}" : symbol.ToDisplayString();
+        return new HoverResultDto($"```csharp\n{display}\n```" +
                                   (summary == null ? "" : "\n\n" + summary));
     }
 

@@ -1,0 +1,45 @@
+using System.Net;
+using System.Text.Json;
+using EvraNix.Ide.Git;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace EvraNix.Ide.Tests;
+
+public class AppTests
+{
+    [Fact]
+    public async Task The_app_serves_every_page_and_records_the_projects_a_build_indexes()
+    {
+        using var temp = new TempFolder();
+        var workspace = Path.Combine(temp.Path, "workspace");
+        var repo = Git.CreateRepository(workspace, "demo", new()
+        {
+            ["Lib/Lib.csproj"] = "<Project Sdk=\"Microsoft.NET.Sdk\"></Project>",
+            ["Lib/Greeter.cs"] = "namespace Lib; public class Greeter { }",
+        });
+        await using var app = new WebApplicationFactory<Program>().WithWebHostBuilder(host => host
+            .UseSetting("Ide:Workspace", workspace)
+            .UseSetting("Ide:IndexDb", Path.Combine(temp.Path, "index.db")));
+        var client = app.CreateClient();
+
+        var home = await client.GetStringAsync("/");
+        Assert.Contains("_content/BlazorMonaco/lib/monaco-editor/min/vs/editor/editor.main.js", home);
+        Assert.Contains("demo", home);
+        foreach (var page in new[] { $"/repo/{GitRepositoryId.FromPath(repo)}", "/tools", "/nuget", "/indexing", "/help", "/repo-search", "/help-search" })
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(page)).StatusCode);
+
+        async Task<JsonElement> Index(string project) =>
+            JsonDocument.Parse(await (await client.PostAsync($"/index?project={Uri.EscapeDataString(project)}&toolchain=linux", null)).Content.ReadAsStringAsync()).RootElement;
+        var indexed = await Index(Path.Combine(repo, "Lib/Lib.csproj"));
+        var skipped = await Index(Path.Combine(repo, "Lib/Lib.csproj"));
+        var failed = await Index(Path.Combine(repo, "Missing/Missing.csproj"));
+
+        Assert.Equal((0, 1), (indexed.GetProperty("outcome").GetInt32(), indexed.GetProperty("sourceTypes").GetInt32()));
+        Assert.Equal(1, skipped.GetProperty("outcome").GetInt32());
+        Assert.Equal(2, failed.GetProperty("outcome").GetInt32());
+        Assert.Contains("Missing", failed.GetProperty("error").GetString());
+        var activity = await client.GetStringAsync("/indexing");
+        Assert.True(activity.IndexOf("Failed", StringComparison.Ordinal) < activity.IndexOf("Skipped", StringComparison.Ordinal));
+        Assert.Contains("1 src / 0 pkg", activity);
+    }
+}
