@@ -43,3 +43,35 @@ public class AppTests
         Assert.Contains("1 src / 0 pkg", activity);
     }
 }
+
+public class HomePageTests : IdeTestContext
+{
+    [Fact]
+    public async Task Repositories_are_created_renamed_checked_out_and_deleted_from_the_home_page()
+    {
+        var repo = await AddRepositoryAsync("demo", new() { ["README.md"] = "# Demo\n" });
+        Git.Run(repo.LocalPath!, "branch", "feature");
+        var dialogs = RenderProviders();
+        var home = Render<EvraNix.Ide.App.Components.Pages.Home>().WaitForIdle();
+
+        home.FindAll("button").First(b => b.TextContent.Contains("New")).Click();
+        dialogs.WaitForState(() => dialogs.FindComponents<MudBlazor.MudTextField<string>>().Count == 1);
+        await dialogs.InvokeAsync(() => dialogs.FindComponent<MudBlazor.MudTextField<string>>().Instance.ValueChanged.InvokeAsync("fresh"));
+        dialogs.FindAll("button").First(b => b.TextContent.Contains("Create")).Click();
+        home.WaitForAssertion(() => Assert.Contains("fresh", home.FindAll(".mud-card-header .mud-typography-h6").Select(h => h.TextContent)));
+        Assert.True(Directory.Exists(Path.Combine(Workspace, "fresh", ".git")));
+
+        var card = home.FindComponents<EvraNix.Ide.Blazor.Git.GitRepositoryCard>().First(c => c.Instance.RepositoryId == repo.Id);
+        await card.InvokeAsync(() => card.Instance.OnCheckout.InvokeAsync("feature"));
+        Assert.Equal("feature", repo.CurrentBranch);
+        var renaming = card.InvokeAsync(() => card.Instance.OnEdit.InvokeAsync());
+        dialogs.WaitForState(() => dialogs.FindComponents<MudBlazor.MudTextField<string>>().Count == 1);
+        await dialogs.InvokeAsync(() => dialogs.FindComponent<MudBlazor.MudTextField<string>>().Instance.ValueChanged.InvokeAsync("renamed"));
+        dialogs.FindAll("button").First(b => b.TextContent.Contains("Create")).Click();
+        await renaming;
+        home.WaitForAssertion(() => Assert.Contains("renamed", home.FindAll(".mud-card-header .mud-typography-h6").Select(h => h.TextContent)));
+        await card.InvokeAsync(() => card.Instance.OnDelete.InvokeAsync());
+
+        home.WaitForAssertion(() => Assert.Equal(["fresh"], home.FindAll(".mud-card-header .mud-typography-h6").Select(h => h.TextContent)));
+    }
+}
