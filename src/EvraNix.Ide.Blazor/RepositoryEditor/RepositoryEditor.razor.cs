@@ -319,6 +319,7 @@ public class RepositoryEditor : ComponentBase, IDisposable, IRepositoryEditorAct
 
     private void OnChatChanged()
     {
+        _chatId = _chatContext!.ChatId;
         _currentSession = ChatModel.GetSession(_chatContext!.ChatId);
         StateHasChanged();
     }
