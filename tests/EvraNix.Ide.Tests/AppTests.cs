@@ -75,3 +75,20 @@ public class HomePageTests : IdeTestContext
         home.WaitForAssertion(() => Assert.Equal(["fresh"], home.FindAll(".mud-card-header .mud-typography-h6").Select(h => h.TextContent)));
     }
 }
+
+public class GoToLineTests : IdeTestContext
+{
+    [Fact]
+    public async Task A_go_to_line_opens_the_repository_page_with_that_file()
+    {
+        var repo = await AddRepositoryAsync("demo", new() { ["src/App.cs"] = "class App { }\n" });
+        var layout = Render<EvraNix.Ide.App.Components.Layout.MainLayout>(p => p.Add(l => l.Body, (Microsoft.AspNetCore.Components.RenderFragment)(_ => { })));
+
+        await layout.InvokeAsync(() => Get<EvraNix.EventAggregator.IEventAggregator>().GetEvent<EvraNix.Ide.Blazor.Events.GoToLine>()
+            .Publish(new EvraNix.Ide.Blazor.Events.GoToLine { Path = repo.Id + (EvraNix.FileSystem.RelativePath)"src/App.cs", Line = 3 }));
+        layout.WaitForAssertion(() => Assert.EndsWith($"/repo/{repo.Id}?file=src%2FApp.cs&line=3", Get<Microsoft.AspNetCore.Components.NavigationManager>().Uri));
+
+        var page = Render<EvraNix.Ide.App.Components.Pages.RepositoryPage>(p => p.Add(r => r.Id, repo.Id.Value));
+        page.WaitForAssertion(() => Assert.Contains("App.cs", page.Find(".tab-header-content").TextContent));
+    }
+}

@@ -65,12 +65,21 @@ public class EditorTests : IdeTestContext
         editor.WaitForState(() => editor.FindComponents<StandaloneCodeEditor>().Count == 1);
         var monaco = editor.FindComponent<StandaloneCodeEditor>();
 
-        await editor.InvokeAsync(() => monaco.Instance.OnDidChangeModelContent.InvokeAsync(new ModelContentChangedEvent()));
-        editor.WaitForAssertion(() => Assert.NotNull(editor.Find(".modified-tab")));
-        editor.FindAll("button").First(b => b.InnerHtml.Contains("M17 3H5c-1.11")).Click();
-
-        editor.WaitForAssertion(() => Assert.Empty(editor.FindAll(".modified-tab")));
-        Assert.Equal("# Saved\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
+        foreach (var save in new Action[]
+        {
+            () => editor.FindAll("button").First(b => b.InnerHtml.Contains("M17 3H5c-1.11")).Click(),
+            () => editor.FindAll("button").First(b => b.InnerHtml.Contains("M19 12v7H5v-7H3v7")).Click(),
+            () => editor.InvokeAsync(() => editor.FindComponent<EditorTabContainer>().Instance.HandleSaveShortcut()).Wait(),
+        })
+        {
+            File.WriteAllText(Path.Combine(repo.LocalPath!, "README.md"), "# Before\n");
+            editor.WaitForIdle();
+            await editor.InvokeAsync(() => monaco.Instance.OnDidChangeModelContent.InvokeAsync(new ModelContentChangedEvent()));
+            editor.WaitForAssertion(() => Assert.NotNull(editor.Find(".modified-tab")));
+            save();
+            editor.WaitForAssertion(() => Assert.Empty(editor.FindAll(".modified-tab")));
+            Assert.Equal("# Saved\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
+        }
     }
 
     [Fact]
