@@ -83,6 +83,10 @@ public class GitTests : IdeTestContext
         provider.WaitForAssertion(() => Assert.Contains("Unstaged Changes (2)", provider.Markup));
         provider.FindAll("button").First(b => b.TextContent.Contains("Stage All")).Click();
         provider.WaitForAssertion(() => Assert.Contains("Staged Changes (2)", provider.Markup));
+        provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Unstage All")).Click();
+        provider.WaitForAssertion(() => Assert.Contains("Unstaged Changes (2)", provider.Markup));
+        provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Stage All")).Click();
+        provider.WaitForAssertion(() => Assert.Contains("Staged Changes (2)", provider.Markup));
         var fields = provider.FindComponents<MudTextField<string>>();
         await provider.InvokeAsync(() => fields[0].Instance.ValueChanged.InvokeAsync("Update readme"));
         await provider.InvokeAsync(() => fields[1].Instance.ValueChanged.InvokeAsync("Ann"));
