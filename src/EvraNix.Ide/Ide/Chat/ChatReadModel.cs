@@ -66,8 +66,7 @@ public sealed class ChatReadModel : IChatReadModel, IEventHandler
             case ChatMessageSent e:
                 session.Messages.Add(new ChatMessage
                 {
-                    Id = e.MessageId, Role = ChatMessageRole.User, Content = e.Content,
-                    AttachedFilePaths = e.AttachedFilePaths, Timestamp = e.SentAt.ToLocalTime()
+                    Id = e.MessageId, Role = ChatMessageRole.User, Content = e.Content, Timestamp = e.SentAt.ToLocalTime()
                 });
                 break;
             case ChatResponseStarted e:

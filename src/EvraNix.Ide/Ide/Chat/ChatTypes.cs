@@ -22,7 +22,6 @@ public sealed class ChatMessage
     public DateTime Timestamp { get; init; }
     public ChatMessageStatus Status { get; set; }
     public string? ErrorMessage { get; set; }
-    public ImmutableArray<string> AttachedFilePaths { get; init; } = [];
     public List<ToolInvocationInfo> ToolInvocations { get; } = new();
     public int ToolCount => ToolInvocations.Count;
 }

@@ -42,7 +42,7 @@ public sealed class CSharpLanguageService(IRoslynProjectManager projects) : ICSh
         if (item == null || CompletionService.GetService(last.Document) is not { } service)
             return null;
         var description = await service.GetDescriptionAsync(last.Document, item);
-        return new CompletionResolveDto(label, description?.Text ?? string.Empty);
+        return new CompletionResolveDto(description?.Text ?? string.Empty);
     }
 
     public async Task<HoverResultDto?> GetHoverAsync(AbsolutePath file, string code, int offset)

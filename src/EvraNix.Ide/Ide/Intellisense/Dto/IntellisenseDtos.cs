@@ -5,7 +5,7 @@ namespace EvraNix.Ide.Intellisense.Dto;
 /// <summary>A completion item; Kind names a monaco.languages.CompletionItemKind member.</summary>
 public sealed record CompletionResultDto(string Label, string Kind, string InsertText, string SortText, string FilterText);
 
-public sealed record CompletionResolveDto(string Label, string Detail);
+public sealed record CompletionResolveDto(string Detail);
 
 public sealed record HoverResultDto(string Markdown);
 
