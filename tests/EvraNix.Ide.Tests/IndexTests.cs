@@ -116,6 +116,23 @@ public class IndexTests : IdeTestContext
     }
 
     [Fact]
+    public async Task Cancelling_a_running_index_ends_it()
+    {
+        CreateLibraryRepository();
+        var indexer = Get<CSharpIndexingService>();
+        var changes = new List<string?>();
+        indexer.PropertyChanged += (_, e) => changes.Add(e.PropertyName);
+
+        var running = indexer.IndexFolderAsync(Workspace);
+        indexer.CancelIndexing();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        Assert.False(indexer.IsIndexing);
+        Assert.Equal(nameof(CSharpIndexingService.IsIndexing), changes[0]);
+        Assert.Empty(Get<SymbolIndexDb>().ListRepositories());
+    }
+
+    [Fact]
     public void Member_headings_get_the_ids_the_help_page_scrolls_to()
     {
         var help = Get<SymbolHelpService>();
