@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BlazorMonaco.Editor;
 using EvraNix.EventAggregator;
 using EvraNix.FileSystem;
@@ -151,7 +150,6 @@ public class EditorTests : IdeTestContext
     [Fact]
     public void Intellisense_script_hands_editor_calls_to_dotnet_and_sets_markers()
     {
-        var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/EvraNix.Ide.Blazor/wwwroot/js/csharp-intellisense.js"));
         var test = Temp.Write("test.mjs", $$"""
             const providers = {}, markers = [];
             const model = { getValue: () => 'Console.', getOffsetAt: () => 8, getWordUntilPosition: () => ({ startColumn: 9, endColumn: 9 }) };
@@ -173,7 +171,7 @@ public class EditorTests : IdeTestContext
                 return method === 'GetCompletions' ? [{ label: 'WriteLine', kind: 'Method', insertText: 'WriteLine', sortText: 'a', filterText: 'WriteLine' }]
                      : method === 'GetHover' ? { markdown: 'class Console' } : null;
             } };
-            const js = await import({{System.Text.Json.JsonSerializer.Serialize(new Uri(script).AbsoluteUri)}});
+            const js = await import({{NodeScript.Url("csharp-intellisense.js")}});
             const registered = js.registerCSharpProviders(dotNet);
             const completion = await providers.completion.provideCompletionItems(model, { lineNumber: 1 });
             const hover = await providers.hover.provideHover(model, { lineNumber: 1 });
@@ -183,10 +181,6 @@ public class EditorTests : IdeTestContext
                 marker: markers[0].list[0].severity + ':' + markers[0].list[0].startLineNumber, disposed: providers.disposed }));
             """);
 
-        var node = Process.Start(new ProcessStartInfo("node", test) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = node.StandardOutput.ReadToEnd() + node.StandardError.ReadToEnd();
-        node.WaitForExit();
-
-        Assert.Equal("""{"calls":["GetCompletions:Console.,8","GetHover:Console.,8"],"kind":0,"hover":"class Console","marker":"8:2","disposed":true}""", output.Trim());
+        Assert.Equal("""{"calls":["GetCompletions:Console.,8","GetHover:Console.,8"],"kind":0,"hover":"class Console","marker":"8:2","disposed":true}""", NodeScript.Run(test));
     }
 }

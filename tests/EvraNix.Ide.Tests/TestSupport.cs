@@ -25,6 +25,23 @@ public sealed class TempFolder : IDisposable
     }
 }
 
+/// <summary>Runs the library's browser scripts under node, against the stubs a test script sets up.</summary>
+public static class NodeScript
+{
+    /// <summary>The file URL of a script in src/EvraNix.Ide.Blazor/wwwroot/js, for a dynamic import.</summary>
+    public static string Url(string name) => System.Text.Json.JsonSerializer.Serialize(new Uri(Path.GetFullPath(
+        Path.Combine(AppContext.BaseDirectory, "../../../../../src/EvraNix.Ide.Blazor/wwwroot/js", name))).AbsoluteUri);
+
+    /// <summary>Runs the test script and returns what it printed.</summary>
+    public static string Run(string testScript)
+    {
+        using var node = Process.Start(new ProcessStartInfo("node", testScript) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = node.StandardOutput.ReadToEnd() + node.StandardError.ReadToEnd();
+        node.WaitForExit();
+        return output.Trim();
+    }
+}
+
 public static class Git
 {
     public static string Run(string folder, params string[] args)

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using EvraNix.Blazor.Splitter;
 using EvraNix.Ide.Blazor.Chat;
 using EvraNix.Ide.Blazor.Search;
@@ -88,14 +87,13 @@ public class UiFoundationTests : IdeTestContext
     [Fact]
     public void Shortcut_manager_script_matches_keys_exactly_and_stops_listening_on_dispose()
     {
-        var script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/EvraNix.Ide.Blazor/wwwroot/js/shortcut-manager.js"));
         var test = Temp.Write("test.mjs", $$"""
             let listener = null;
             globalThis.document = {
                 addEventListener: (type, fn) => listener = fn,
                 removeEventListener: (type, fn) => { if (listener === fn) listener = null; }
             };
-            const { register, dispose } = await import({{System.Text.Json.JsonSerializer.Serialize(new Uri(script).AbsoluteUri)}});
+            const { register, dispose } = await import({{NodeScript.Url("shortcut-manager.js")}});
             const fired = [];
             register({ invokeMethodAsync: (method, name) => fired.push(method + ':' + name) },
                 [{ name: 'Ctrl+F', key: 'f', ctrl: true, shift: false, alt: false }]);
@@ -110,11 +108,7 @@ public class UiFoundationTests : IdeTestContext
             console.log(JSON.stringify({ fired, results }));
             """);
 
-        var node = Process.Start(new ProcessStartInfo("node", test) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = node.StandardOutput.ReadToEnd() + node.StandardError.ReadToEnd();
-        node.WaitForExit();
-
-        Assert.Equal("{\"fired\":[\"OnShortcutFired:Ctrl+F\"],\"results\":[true,false,false]}", output.Trim());
+        Assert.Equal("{\"fired\":[\"OnShortcutFired:Ctrl+F\"],\"results\":[true,false,false]}", NodeScript.Run(test));
     }
 
     [Fact]

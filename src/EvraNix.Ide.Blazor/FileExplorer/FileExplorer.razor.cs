@@ -85,7 +85,7 @@ public partial class FileExplorer : IDisposable
         EventAggregator.GetEvent<FileSelectedEvent>().Publish(new FileSelectedEvent { Path = path });
     }
 
-    private void ToggleAsync(FileNode node)
+    private void Toggle(FileNode node)
     {
         if (!node.IsExpanded && node.Children.Count == 0)
             foreach (var child in ReadChildren(node.RelativePath))
