@@ -23,7 +23,7 @@ public class AppTests
         var client = app.CreateClient();
 
         var home = await client.GetStringAsync("/");
-        Assert.Contains("_content/BlazorMonaco/lib/monaco-editor/min/vs/editor/editor.main.js", home);
+        Assert.InRange(home.IndexOf("_content/BlazorMonaco/lib/monaco-editor/min/vs/editor/editor.main.js"), 0, home.IndexOf("_framework/blazor.web.js"));
         Assert.Contains("demo", home);
         foreach (var page in new[] { $"/repo/{GitRepositoryId.FromPath(repo)}", "/tools", "/nuget", "/indexing", "/help", "/repo-search", "/help-search" })
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(page)).StatusCode);
@@ -88,7 +88,13 @@ public class GoToLineTests : IdeTestContext
             .Publish(new EvraNix.Ide.Blazor.Events.GoToLine { Path = repo.Id + (EvraNix.FileSystem.RelativePath)"src/App.cs", Line = 3 }));
         layout.WaitForAssertion(() => Assert.EndsWith($"/repo/{repo.Id}?file=src%2FApp.cs&line=3", Get<Microsoft.AspNetCore.Components.NavigationManager>().Uri));
 
+        // The editor starts only after the page has asked for the line, as on a fresh page load.
+        var create = JSInterop.SetupVoid("blazorMonaco.editor.create", _ => true);
         var page = Render<EvraNix.Ide.App.Components.Pages.RepositoryPage>(p => p.Add(r => r.Id, repo.Id.Value));
         page.WaitForAssertion(() => Assert.Contains("App.cs", page.Find(".tab-header-content").TextContent));
+        await Task.Delay(500);
+        Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.revealLineInCenter");
+        await page.InvokeAsync(create.SetVoidResult);
+        page.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.revealLineInCenter" && i.Arguments.Contains(3)));
     }
 }

@@ -82,6 +82,31 @@ public class EditorTests : IdeTestContext
     }
 
     [Fact]
+    public async Task Each_tab_keeps_its_unsaved_text_and_save_all_writes_every_tab()
+    {
+        var (repo, editor) = await OpenEditorAsync();
+        var value = JSInterop.Setup<string>("blazorMonaco.editor.getValue", _ => true);
+        string Shown() => editor.FindComponent<StandaloneCodeEditor>().Instance.ConstructionOptions(null!).Value;
+        foreach (var (file, text) in new[] { ("README.md", "# Edited\n"), ("App/Program.cs", "// edited\n") })
+        {
+            await Select(editor, repo.Id + (RelativePath)file);
+            editor.WaitForAssertion(() => Assert.Equal(Files[file], Shown()));
+            value.SetResult(text);
+            await editor.InvokeAsync(() => editor.FindComponent<StandaloneCodeEditor>().Instance.OnDidChangeModelContent.InvokeAsync(new ModelContentChangedEvent()));
+            editor.WaitForAssertion(() => Assert.Equal(1, editor.FindAll(".modified-tab").Count(t => t.TextContent == Path.GetFileName(file))));
+        }
+
+        await Select(editor, repo.Id + (RelativePath)"README.md");
+        editor.WaitForAssertion(() => Assert.Equal("# Edited\n", Shown()));
+        value.SetResult("# Edited\n");
+        editor.FindAll("button").First(b => b.InnerHtml.Contains("M19 12v7H5v-7H3v7")).Click();
+
+        editor.WaitForAssertion(() => Assert.Empty(editor.FindAll(".modified-tab")));
+        Assert.Equal("# Edited\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
+        Assert.Equal("// edited\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "App/Program.cs")));
+    }
+
+    [Fact]
     public async Task Closing_a_modified_tab_asks_and_a_file_changed_on_disk_reloads()
     {
         var (repo, editor) = await OpenEditorAsync();

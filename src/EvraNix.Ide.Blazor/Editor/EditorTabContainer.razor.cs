@@ -129,6 +129,7 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
             builder.AddComponentParameter(68, "Path", (GitPath?)ActiveTab.Path);
             builder.AddComponentParameter(69, "IsReadOnly", IsReadOnly);
             builder.AddComponentParameter(70, "OnContentModified", EventCallback.Factory.Create<string>(this, (string content) => OnTabContentModified(ActiveTab!, content)));
+            builder.AddComponentParameter(72, "ModifiedContent", _modifiedContent.GetValueOrDefault(ActiveTab.Path));
             builder.AddComponentReferenceCapture(71, editor => _currentEditor = (MonacoEditor)editor);
             builder.CloseComponent();
         }
@@ -262,15 +263,8 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
 
             if (result == true)
             {
-                // User clicked Save - first activate the tab, then save
-                var tabIndex = _openTabs.IndexOf(tab);
-                if (tabIndex >= 0)
-                {
-                    _activeTabIndex = tabIndex;
-                    StateHasChanged();
-                    await Task.Delay(50); // Wait for editor to load
-                    await SaveActiveTabAsync();
-                }
+                // User clicked Save - write the tab's unsaved text
+                await SaveTabAsync(tab);
             }
             // If result is false, user clicked Discard - just close without saving
         }
@@ -350,11 +344,22 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         var modifiedTabs = _openTabs.Where(t => t.IsModified).ToList();
         foreach (var tab in modifiedTabs)
         {
-            var index = _openTabs.IndexOf(tab);
-            _activeTabIndex = index;
-            StateHasChanged();
-            await Task.Delay(50); // Wait for editor to load
+            await SaveTabAsync(tab);
+        }
+    }
+
+    private async Task SaveTabAsync(EditorTab tab)
+    {
+        if (tab == ActiveTab)
+        {
             await SaveActiveTabAsync();
+        }
+        else if (!IsReadOnly && _modifiedContent.Remove(tab.Path, out var content))
+        {
+            await GitFs.WriteAllTextAsync(tab.Path, content);
+            tab.IsModified = false;
+            StateHasChanged();
+            EventAggregator.GetEvent<FileSavedEvent>().Publish(new FileSavedEvent { Path = tab.Path });
         }
     }
 

@@ -38,6 +38,10 @@ public class MonacoEditor : ComponentBase, IDisposable
     [Parameter]
     public EventCallback<string> OnContentModified { get; set; }
 
+    /// <summary>The unsaved text to show instead of the file's, when the file is loaded.</summary>
+    [Parameter]
+    public string? ModifiedContent { get; set; }
+
     [Inject]
     private IGitPath GitPathResolver { get; set; } = default!;
 
@@ -67,6 +71,7 @@ public class MonacoEditor : ComponentBase, IDisposable
     private bool _disposed;
     private bool _isInteractive;
     private System.Timers.Timer? _debounceTimer;
+    private int? _pendingLine; // A line asked for before the editor was initialized
 
     // Intellisense fields
     private ICSharpLanguageService? _languageService;
@@ -318,7 +323,7 @@ public class MonacoEditor : ComponentBase, IDisposable
             if (IsMarkdownExtension(ext))
             {
                 _isMarkdownFile = true;
-                var content = await GitFs.ReadAllTextAsync(Path.Value);
+                var content = ModifiedContent ?? await GitFs.ReadAllTextAsync(Path.Value);
                 _originalContent = content;
                 _previewContent = content;
 
@@ -344,7 +349,7 @@ public class MonacoEditor : ComponentBase, IDisposable
             else
             {
                 // Read file as text
-                var content = await GitFs.ReadAllTextAsync(Path.Value);
+                var content = ModifiedContent ?? await GitFs.ReadAllTextAsync(Path.Value);
                 _originalContent = content;
 
                 // Update Monaco editor value if editor exists (for subsequent file loads)
@@ -384,6 +389,10 @@ public class MonacoEditor : ComponentBase, IDisposable
 
         // Ensure content is synced when editor initializes
         await SyncContentToEditor();
+        if (_pendingLine is int line)
+        {
+            await GoToLineAsync(line);
+        }
 
         // Initialize intellisense for C# files
         if (_currentLanguage == "csharp" && Path.HasValue)
@@ -442,7 +451,7 @@ public class MonacoEditor : ComponentBase, IDisposable
             return;
 
         IsModified = true;
-        OnContentModified.InvokeAsync(_currentPath?.ToString() ?? string.Empty);
+        _ = ReportContentAsync();
 
         // Trigger diagnostics for C# files after content change
         if (_currentLanguage == "csharp" && Path.HasValue && _intellisenseInitialized)
@@ -482,7 +491,7 @@ public class MonacoEditor : ComponentBase, IDisposable
             return;
 
         IsModified = true;
-        OnContentModified.InvokeAsync(_currentPath?.ToString() ?? string.Empty);
+        _ = ReportContentAsync();
 
         // Debounce preview update
         _debounceTimer?.Stop();
@@ -496,6 +505,8 @@ public class MonacoEditor : ComponentBase, IDisposable
         _debounceTimer.AutoReset = false;
         _debounceTimer.Start();
     }
+
+    private async Task ReportContentAsync() => await OnContentModified.InvokeAsync(await GetValueAsync());
 
     private async Task UpdateMarkdownPreviewAsync()
     {
@@ -639,11 +650,13 @@ public class MonacoEditor : ComponentBase, IDisposable
 
     public async Task GoToLineAsync(int line)
     {
+        _pendingLine = line;
         if (_editor == null || !_isInitialized || _disposed)
         {
             return;
         }
 
+        _pendingLine = null;
         var position = new Position
         {
             LineNumber = line,
