@@ -51,8 +51,11 @@ public class HomePageTests : IdeTestContext
     {
         var repo = await AddRepositoryAsync("demo", new() { ["README.md"] = "# Demo\n" });
         Git.Run(repo.LocalPath!, "branch", "feature");
+        Git.Run(repo.LocalPath!, "commit", "--allow-empty", "-qm", "Made in a terminal");
         var dialogs = RenderProviders();
-        var home = Render<EvraNix.Ide.App.Components.Pages.Home>().WaitForIdle();
+        var home = Render<EvraNix.Ide.App.Components.Pages.Home>();
+        home.WaitForAssertion(() => Assert.Contains("Made in a terminal", home.Markup));
+        home.WaitForIdle();
 
         home.FindAll("button").First(b => b.TextContent.Contains("New")).Click();
         dialogs.WaitForState(() => dialogs.FindComponents<MudBlazor.MudTextField<string>>().Count == 1);
@@ -96,5 +99,22 @@ public class GoToLineTests : IdeTestContext
         Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.revealLineInCenter");
         await page.InvokeAsync(create.SetVoidResult);
         page.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.revealLineInCenter" && i.Arguments.Contains(3)));
+    }
+}
+
+public class RepositoryPageTests : IdeTestContext
+{
+    [Fact]
+    public async Task A_jump_in_time_names_the_commit_at_or_before_it()
+    {
+        var repo = await AddRepositoryAsync("demo", new() { ["README.md"] = "# Demo\n" });
+        var page = Render<EvraNix.Ide.App.Components.Pages.RepositoryPage>(p => p.Add(r => r.Id, repo.Id.Value));
+        var navigator = page.FindComponent<EvraNix.Ide.Blazor.Chat.TimeNavigator>();
+        page.WaitForState(() => navigator.Instance.Index != null);
+
+        await page.InvokeAsync(() => navigator.Instance.OnJumpToTime.InvokeAsync(DateTimeOffset.UtcNow.AddDays(1)));
+        page.WaitForAssertion(() => Assert.Contains("Initial commit ·", page.Markup));
+        await page.InvokeAsync(() => navigator.Instance.OnJumpToTime.InvokeAsync(DateTimeOffset.UtcNow.AddYears(-1)));
+        page.WaitForAssertion(() => Assert.Contains("No commits", page.Markup));
     }
 }

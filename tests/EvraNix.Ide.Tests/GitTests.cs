@@ -87,11 +87,11 @@ public class GitTests : IdeTestContext
         provider.WaitForAssertion(() => Assert.Contains("Unstaged Changes (2)", provider.Markup));
         provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Stage All")).Click();
         provider.WaitForAssertion(() => Assert.Contains("Staged Changes (2)", provider.Markup));
-        var fields = provider.FindComponents<MudTextField<string>>();
-        await provider.InvokeAsync(() => fields[0].Instance.ValueChanged.InvokeAsync("Update readme"));
-        await provider.InvokeAsync(() => fields[1].Instance.ValueChanged.InvokeAsync("Ann"));
-        await provider.InvokeAsync(() => fields[2].Instance.ValueChanged.InvokeAsync("ann@example.com"));
-        provider.FindAll("button").First(b => b.TextContent.Contains("Commit & Push")).Click();
+        var fields = provider.WaitForIdle().FindComponents<MudTextField<string>>();
+        fields[0].Find("textarea").Input("Update readme");
+        fields[1].Find("input").Input("Ann");
+        fields[2].Find("input").Input("ann@example.com");
+        provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Commit & Push")).Click();
 
         provider.WaitForAssertion(() => Assert.Empty(provider.FindAll(".mud-dialog")), TimeSpan.FromSeconds(10));
         Assert.Equal("Update readme|Ann", Git.Run(repo.LocalPath!, "log", "-1", "--format=%s|%an").Trim());

@@ -95,6 +95,7 @@ public class CommitDialog : ComponentBase
             content.AddAttribute(14, "Disabled", _isLoading);
             content.AddAttribute(15, "Value", _commitMessage);
             content.AddAttribute(16, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _commitMessage = value));
+            content.AddAttribute(49, "Immediate", true);
             content.CloseComponent();
 
             content.OpenComponent<MudStack>(17);
@@ -110,6 +111,7 @@ public class CommitDialog : ComponentBase
                 author.AddAttribute(26, "Style", "flex: 1;");
                 author.AddAttribute(27, "Value", _authorName);
                 author.AddAttribute(28, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _authorName = value));
+                author.AddAttribute(50, "Immediate", true);
                 author.CloseComponent();
 
                 author.OpenComponent<MudTextField<string>>(29);
@@ -121,6 +123,7 @@ public class CommitDialog : ComponentBase
                 author.AddAttribute(35, "Style", "flex: 1;");
                 author.AddAttribute(36, "Value", _authorEmail);
                 author.AddAttribute(37, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _authorEmail = value));
+                author.AddAttribute(51, "Immediate", true);
                 author.CloseComponent();
             }));
             content.CloseComponent();

@@ -58,7 +58,7 @@ public sealed class GitOperations : IGitOperations
 
     public async Task<GitChangesResult> GetChangesAsync(string localPath)
     {
-        var result = await RunAsync(localPath, "status", "--porcelain=v1", "-z", "--untracked-files=all");
+        var result = await RunAsync(localPath, "--no-optional-locks", "status", "--porcelain=v1", "-z", "--untracked-files=all");
         if (!result.Success)
             return new GitChangesResult(false, result.ErrorMessage, [], []);
         var (staged, unstaged) = ParsePorcelain(result.Output);
