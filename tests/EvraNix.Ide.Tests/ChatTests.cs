@@ -140,6 +140,7 @@ public class ChatTests : IdeTestContext
         var dialog = provider.FindComponent<InvokeToolDialog>();
         Assert.Contains("The repository's name", dialog.Markup);
         await dialog.InvokeAsync(() => dialog.FindComponents<MudTextField<string>>()[0].Instance.ValueChanged.InvokeAsync("demo"));
+        await dialog.InvokeAsync(() => dialog.FindComponents<MudTextField<string>>()[1].Instance.ValueChanged.InvokeAsync("")); // the optional folder, emptied
         dialog.FindAll("button").Last().Click();
         dialog.WaitForAssertion(() => Assert.Contains("\"README.md\"", dialog.Find("pre").TextContent));
         await dialog.InvokeAsync(() => dialog.FindComponents<MudTextField<string>>()[0].Instance.ValueChanged.InvokeAsync("missing"));

@@ -22,11 +22,14 @@ public sealed class ToolInvoker(AiToolRegistry registry, IPlumberInstance plumbe
         var function = registry.Functions.FirstOrDefault(f => f.Name == toolName)
             ?? throw new InvalidOperationException($"Unknown tool '{toolName}'");
         var recorded = arguments.ToDictionary(a => a.Key, a => a.Value?.ToString() ?? "null");
+        // A null for a parameter with a default means "not given": the parameter gets its default.
+        var optional = function.UnderlyingMethod?.GetParameters().Where(p => p.HasDefaultValue).Select(p => p.Name).ToHashSet() ?? [];
+        var given = arguments.Where(a => a.Value != null || !optional.Contains(a.Key)).ToDictionary();
         var timer = Stopwatch.StartNew();
         object? result;
         try
         {
-            result = await function.InvokeAsync(new AIFunctionArguments(arguments), cancellationToken);
+            result = await function.InvokeAsync(new AIFunctionArguments(given), cancellationToken);
         }
         catch (Exception ex)
         {
