@@ -506,7 +506,15 @@ public class MonacoEditor : ComponentBase, IDisposable
         _debounceTimer.Start();
     }
 
-    private async Task ReportContentAsync() => await OnContentModified.InvokeAsync(await GetValueAsync());
+    private async Task ReportContentAsync()
+    {
+        var path = _currentPath;
+        var content = await GetValueAsync();
+        if (path == _currentPath) // not when another file was opened meanwhile
+        {
+            await OnContentModified.InvokeAsync(content);
+        }
+    }
 
     private async Task UpdateMarkdownPreviewAsync()
     {
