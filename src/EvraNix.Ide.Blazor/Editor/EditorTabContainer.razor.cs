@@ -330,13 +330,18 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         if (_currentEditor != null && ActiveTab != null && !IsReadOnly)
         {
             await _currentEditor.SaveAsync();
-            ActiveTab.IsModified = false;
-            _modifiedContent.Remove(ActiveTab.Path);
-            StateHasChanged();
-
-            // Notify that file was saved
-            EventAggregator.GetEvent<FileSavedEvent>().Publish(new FileSavedEvent { Path = ActiveTab.Path });
+            MarkSaved(ActiveTab);
         }
+    }
+
+    private void MarkSaved(EditorTab tab)
+    {
+        tab.IsModified = false;
+        _modifiedContent.Remove(tab.Path);
+        StateHasChanged();
+
+        // Notify that file was saved
+        EventAggregator.GetEvent<FileSavedEvent>().Publish(new FileSavedEvent { Path = tab.Path });
     }
 
     public async Task SaveAllTabsAsync()
@@ -354,12 +359,10 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         {
             await SaveActiveTabAsync();
         }
-        else if (!IsReadOnly && _modifiedContent.Remove(tab.Path, out var content))
+        else if (!IsReadOnly && _modifiedContent.TryGetValue(tab.Path, out var content))
         {
             await GitFs.WriteAllTextAsync(tab.Path, content);
-            tab.IsModified = false;
-            StateHasChanged();
-            EventAggregator.GetEvent<FileSavedEvent>().Publish(new FileSavedEvent { Path = tab.Path });
+            MarkSaved(tab);
         }
     }
 

@@ -658,9 +658,9 @@ public class MonacoEditor : ComponentBase, IDisposable
 
     public async Task GoToLineAsync(int line)
     {
-        _pendingLine = line;
         if (_editor == null || !_isInitialized || _disposed)
         {
+            _pendingLine = line;
             return;
         }
 
