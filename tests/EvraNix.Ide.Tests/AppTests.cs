@@ -23,7 +23,8 @@ public class AppTests
         var client = app.CreateClient();
 
         var home = await client.GetStringAsync("/");
-        Assert.InRange(home.IndexOf("_content/BlazorMonaco/lib/monaco-editor/min/vs/editor/editor.main.js"), 0, home.IndexOf("_framework/blazor.web.js"));
+        Assert.Contains("<script src=\"_framework/blazor.web.js\" autostart=\"false\">", home);
+        Assert.InRange(home.IndexOf("_content/BlazorMonaco/lib/monaco-editor/min/vs/loader.js"), 0, home.IndexOf("require(['vs/editor/editor.main'], () => Blazor.start())"));
         Assert.Contains("demo", home);
         foreach (var page in new[] { $"/repo/{GitRepositoryId.FromPath(repo)}", "/tools", "/nuget", "/indexing", "/help", "/repo-search", "/help-search" })
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(page)).StatusCode);
