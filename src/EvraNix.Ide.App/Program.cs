@@ -12,8 +12,6 @@ builder.Services.AddIdeApp(workspace, indexDb);
 var app = builder.Build();
 await app.Services.GetRequiredService<GitRepositoryReadModel>().LoadWorkspaceAsync(workspace);
 
-if (!app.Environment.IsDevelopment())
-    app.UseExceptionHandler("/Error", createScopeForErrors: true);
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>()

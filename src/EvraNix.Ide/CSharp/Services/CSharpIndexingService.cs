@@ -171,7 +171,7 @@ public sealed class CSharpIndexingService(SymbolIndexDb db, ILogger<CSharpIndexi
         if (IsBuildOutput(e.FullPath))
             return;
         FileChanged?.Invoke(this, new FileChangedEventArgs(DateTime.Now, e.ChangeType, e.FullPath, (e as RenamedEventArgs)?.OldFullPath));
-        if (NearestProject(e.FullPath) is { } project)
+        if (NearestProject(e.FullPath, WatchPath) is { } project)
         {
             lock (_pending)
                 _pending.Add(project);
@@ -215,13 +215,14 @@ public sealed class CSharpIndexingService(SymbolIndexDb db, ILogger<CSharpIndexi
         IndexingBatchCompleted?.Invoke(this, new IndexingBatchCompletedEventArgs(indexed, projects.Count, errors));
     }
 
-    private string? NearestProject(string file)
+    /// <summary>The .csproj itself, or the first one in the nearest folder above the file (not above root) that holds one.</summary>
+    public static string? NearestProject(string file, string? root = null)
     {
         if (file.EndsWith(".csproj", StringComparison.OrdinalIgnoreCase))
             return file;
-        for (var dir = Path.GetDirectoryName(file); dir != null && dir.StartsWith(WatchPath ?? dir); dir = Path.GetDirectoryName(dir))
+        for (var dir = Path.GetDirectoryName(file); dir != null && dir.StartsWith(root ?? dir); dir = Path.GetDirectoryName(dir))
         {
-            if (Directory.Exists(dir) && Directory.GetFiles(dir, "*.csproj").FirstOrDefault() is { } project)
+            if (Directory.Exists(dir) && Directory.GetFiles(dir, "*.csproj").Order().FirstOrDefault() is { } project)
                 return project;
         }
         return null;

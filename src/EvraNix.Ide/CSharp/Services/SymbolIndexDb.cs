@@ -161,12 +161,12 @@ public sealed class SymbolIndexDb
         if (previous != null)
             DeleteSymbols(connection, previous.PackageName, previous.PackageVersion);
         DeleteSymbols(connection, packageName, packageVersion);
-        var packageId = SavePackage(connection, packageName, packageVersion, repository?.Name, true, types);
-        Command(connection, """
+        SavePackage(connection, packageName, packageVersion, repository?.Name, true, types);
+        var projectId = Convert.ToInt64(Command(connection, """
             INSERT INTO projects(csproj_path, project_name, repository_name, package_name, package_version, fingerprint) VALUES($a, $b, $c, $d, $e, $f)
             ON CONFLICT(csproj_path) DO UPDATE SET project_name = $b, repository_name = $c, package_name = $d, package_version = $e, fingerprint = $f
-            """, csprojPath, projectName, repository?.Name, packageName, packageVersion, fingerprint).ExecuteNonQuery();
-        var projectId = Convert.ToInt64(Command(connection, "SELECT id FROM projects WHERE csproj_path = $a", csprojPath).ExecuteScalar());
+            RETURNING id
+            """, csprojPath, projectName, repository?.Name, packageName, packageVersion, fingerprint).ExecuteScalar());
         Command(connection, "DELETE FROM package_refs WHERE project_id = $a", projectId).ExecuteNonQuery();
         foreach (var reference in references)
             Command(connection, "INSERT INTO package_refs(project_id, package_name, version, is_direct) VALUES($a, $b, $c, $d)",
@@ -184,13 +184,13 @@ public sealed class SymbolIndexDb
         transaction.Commit();
     }
 
-    private static long SavePackage(SqliteConnection connection, string name, string version, string? repository, bool own, IReadOnlyList<IndexedType> types)
+    private static void SavePackage(SqliteConnection connection, string name, string version, string? repository, bool own, IReadOnlyList<IndexedType> types)
     {
-        Command(connection, """
+        var packageId = Convert.ToInt64(Command(connection, """
             INSERT INTO packages(name, version, repository_name, is_own, indexed_at) VALUES($a, $b, $c, $d, $e)
             ON CONFLICT(name, version) DO UPDATE SET repository_name = $c, is_own = $d, indexed_at = $e
-            """, name, version, repository, own ? 1 : 0, DateTime.UtcNow.ToString("o")).ExecuteNonQuery();
-        var packageId = Convert.ToInt64(Command(connection, "SELECT id FROM packages WHERE name = $a AND version = $b", name, version).ExecuteScalar());
+            RETURNING id
+            """, name, version, repository, own ? 1 : 0, DateTime.UtcNow.ToString("o")).ExecuteScalar());
         foreach (var type in types)
         {
             var symbolId = Convert.ToInt64(Command(connection, """
@@ -202,7 +202,6 @@ public sealed class SymbolIndexDb
                     INSERT INTO members(symbol_id, name, kind, signature, summary, source_file, source_line) VALUES($a, $b, $c, $d, $e, $f, $g)
                     """, symbolId, m.Name, m.Kind, m.Signature, m.Summary, m.SourceFile, m.SourceLine).ExecuteNonQuery();
         }
-        return packageId;
     }
 
     private static void DeleteSymbols(SqliteConnection connection, string name, string version) =>

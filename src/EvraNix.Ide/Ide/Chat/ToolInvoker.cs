@@ -26,23 +26,28 @@ public sealed class ToolInvoker(AiToolRegistry registry, IPlumberInstance plumbe
         var optional = function.UnderlyingMethod?.GetParameters().Where(p => p.HasDefaultValue).Select(p => p.Name).ToHashSet() ?? [];
         var given = arguments.Where(a => a.Value != null || !optional.Contains(a.Key)).ToDictionary();
         var timer = Stopwatch.StartNew();
-        object? result;
+        object? result = null;
+        string? error = null;
         try
         {
-            result = await function.InvokeAsync(new AIFunctionArguments(given), cancellationToken);
+            return result = await function.InvokeAsync(new AIFunctionArguments(given), cancellationToken);
         }
         catch (Exception ex)
         {
-            await Record(new ToolInvocationInfo { ToolName = toolName, Arguments = recorded, Error = ex.Message, Duration = timer.Elapsed, Timestamp = DateTimeOffset.Now });
+            error = ex.Message;
             throw;
         }
-        await Record(new ToolInvocationInfo
+        finally
         {
-            ToolName = toolName, Arguments = recorded, Duration = timer.Elapsed, Timestamp = DateTimeOffset.Now,
-            Result = result as string ?? JsonSerializer.Serialize(result)
-        });
-        return result;
-
-        Task Record(ToolInvocationInfo info) => plumber.AppendEvent(new ToolInvoked { Context = context, Invocation = info }, context.ChatId);
+            await plumber.AppendEvent(new ToolInvoked
+            {
+                Context = context,
+                Invocation = new ToolInvocationInfo
+                {
+                    ToolName = toolName, Arguments = recorded, Duration = timer.Elapsed, Timestamp = DateTimeOffset.Now,
+                    Error = error, Result = error == null ? result as string ?? JsonSerializer.Serialize(result) : null
+                }
+            }, context.ChatId);
+        }
     }
 }

@@ -53,17 +53,8 @@ public sealed class RoslynProjectManager : IRoslynProjectManager
 
     private static TextLoader Loader(string text) => TextLoader.From(TextAndVersion.Create(SourceText.From(text), VersionStamp.Create()));
 
-    private static string NearestProject(string path)
-    {
-        if (path.EndsWith(".csproj", StringComparison.OrdinalIgnoreCase))
-            return path;
-        for (var dir = Path.GetDirectoryName(path); dir != null; dir = Path.GetDirectoryName(dir))
-        {
-            if (Directory.GetFiles(dir, "*.csproj").Order().FirstOrDefault() is { } project)
-                return project;
-        }
-        throw new FileNotFoundException($"No .csproj found above {path}");
-    }
+    private static string NearestProject(string path) =>
+        EvraNix.CSharp.Services.CSharpIndexingService.NearestProject(path) ?? throw new FileNotFoundException($"No .csproj found above {path}");
 
     private async Task<ProjectId> LoadAsync(string csproj)
     {
