@@ -98,6 +98,9 @@ public class ChatTests : IdeTestContext
         bubble.Find(".mud-chip").Click();
         provider.WaitForAssertion(() => Assert.Contains("repository", provider.Find(".mud-dialog").TextContent));
         Assert.Contains("README.md", provider.Find(".mud-dialog pre").TextContent);
+
+        Send(chat, "Please ListFiles repository=demo folder=..");
+        chat.WaitForAssertion(() => Assert.Contains("Error: '..' is not a folder of demo", chat.FindAll(".message-content")[^1].TextContent));
     }
 
     [Fact]

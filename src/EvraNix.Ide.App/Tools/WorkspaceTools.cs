@@ -15,8 +15,11 @@ public sealed class WorkspaceTools(GitRepositoryReadModel repositories)
         [Description("The repository's name")] string repository,
         [Description("A folder relative to the repository root; empty for the root")] string folder = "")
     {
-        var root = Root(repository);
-        return Directory.EnumerateFileSystemEntries(Path.Combine(root, folder))
+        var root = Path.GetFullPath(Root(repository));
+        var path = Path.GetFullPath(Path.Combine(root, folder));
+        if (path != root && !path.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar))
+            throw new ArgumentException($"'{folder}' is not a folder of {repository}");
+        return Directory.EnumerateFileSystemEntries(path)
             .Where(p => Path.GetFileName(p) != ".git")
             .Select(p => Path.GetRelativePath(root, p).Replace('\\', '/') + (Directory.Exists(p) ? "/" : ""))
             .Order();
