@@ -50,6 +50,12 @@ public class ChatTests : IdeTestContext
         Assert.Equal(ChatRole.System, sent[0].Role);
         Assert.Equal("Answer briefly.", sent[0].Text);
         Assert.Contains("The demo readme.", sent[^1].Text);
+
+        chat.Instance.Context.StartNewChat();
+        chat.Render();
+        Send(chat, "And now?");
+        chat.WaitForAssertion(() => Assert.Equal(2, _model.Calls.Count));
+        Assert.Equal("Answer briefly.", _model.Calls[1][0].Text);
     }
 
     [Fact]

@@ -79,6 +79,31 @@ public class EditorTests : IdeTestContext
             editor.WaitForAssertion(() => Assert.Empty(editor.FindAll(".modified-tab")));
             Assert.Equal("# Saved\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
         }
+
+        JSInterop.Setup<string>("blazorMonaco.editor.getValue", _ => true).SetResult(""); // the user cleared the file
+        await editor.InvokeAsync(() => monaco.Instance.OnDidChangeModelContent.InvokeAsync(new ModelContentChangedEvent()));
+        editor.WaitForAssertion(() => Assert.NotNull(editor.Find(".modified-tab")));
+        editor.WaitForIdle();
+        Assert.DoesNotContain(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.setValue" && i.Arguments.Contains("# Saved\n"));
+
+        File.Delete(Path.Combine(repo.LocalPath!, "README.md"));
+        Directory.CreateDirectory(Path.Combine(repo.LocalPath!, "README.md")); // the file can't be written
+        editor.FindAll("button").First(b => b.InnerHtml.Contains("M17 3H5c-1.11")).Click();
+        var snackbar = editor.Services.GetRequiredService<ISnackbar>();
+        editor.WaitForAssertion(() => Assert.Contains("Could not save README.md", snackbar.ShownSnackbars.Single().Message));
+        Assert.NotNull(editor.Find(".modified-tab"));
+        Assert.Single(editor.FindComponents<StandaloneCodeEditor>());
+        snackbar.Clear();
+        editor.Find(".tab-close-btn").Click();
+        _dialogs!.WaitForAssertion(() => _dialogs.FindAll("button").First(b => b.TextContent.Contains("Save")).Click());
+        editor.WaitForAssertion(() => Assert.Single(snackbar.ShownSnackbars));
+        await editor.InvokeAsync(() => { });
+        Assert.NotNull(editor.Find(".modified-tab"));
+
+        Directory.Delete(Path.Combine(repo.LocalPath!, "README.md"));
+        editor.FindAll("button").First(b => b.InnerHtml.Contains("M17 3H5c-1.11")).Click();
+        editor.WaitForAssertion(() => Assert.Empty(editor.FindAll(".modified-tab")));
+        Assert.Equal("", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
     }
 
     [Fact]
@@ -147,6 +172,11 @@ public class EditorTests : IdeTestContext
 
         await editor.InvokeAsync(() => editor.FindComponent<MonacoEditor>().Instance.GoToLineAsync(6));
         Assert.Contains(JSInterop.Invocations, i => i.Identifier == "blazorMonaco.editor.revealLineInCenter" && i.Arguments.Contains(6));
+
+        await Select(editor, repo.Id + (RelativePath)"README.md");
+        await Select(editor, repo.Id + (RelativePath)"App/Program.cs");
+        editor.WaitForAssertion(() => module.VerifyInvoke("enableSuggestDetails", 2), TimeSpan.FromSeconds(10));
+        module.VerifyInvoke("registerCSharpProviders", 1);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public class ChatPanel : ComponentBase, IDisposable
 
     /// <summary>
     /// System prompt applied to this panel's chat session. Only applied when it
-    /// differs from the prompt applied last.
+    /// differs from the prompt applied last, or the panel shows another chat.
     /// </summary>
     [Parameter] public string? SystemPrompt { get; set; }
 
@@ -39,6 +39,7 @@ public class ChatPanel : ComponentBase, IDisposable
     private ChatSession? _session;
     private SubscriptionToken? _fileSelectedSubscription;
     private string? _appliedSystemPrompt;
+    private ChatId? _promptChatId;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -116,10 +117,11 @@ public class ChatPanel : ComponentBase, IDisposable
     {
         _session = ChatModel.GetSession(Context.ChatId);
 
-        if (SystemPrompt != _appliedSystemPrompt)
+        if (SystemPrompt != _appliedSystemPrompt || Context.ChatId != _promptChatId)
         {
             ChatProcessor.SetSessionPrompt(Context.ChatId, SystemPrompt);
             _appliedSystemPrompt = SystemPrompt;
+            _promptChatId = Context.ChatId;
         }
     }
 

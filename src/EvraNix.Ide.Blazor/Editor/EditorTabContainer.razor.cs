@@ -21,6 +21,7 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
     [Inject] private IGitFileSystem GitFs { get; set; } = null!;
     [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
     [Inject] private IDialogService DialogService { get; set; } = null!;
+    [Inject] private ISnackbar Snackbar { get; set; } = null!;
 
     [Parameter]
     public string? Class { get; set; }
@@ -263,8 +264,9 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
 
             if (result == true)
             {
-                // User clicked Save - write the tab's unsaved text
+                // User clicked Save - write the tab's unsaved text; keep the tab when that failed
                 await SaveTabAsync(tab);
+                if (tab.IsModified) return;
             }
             // If result is false, user clicked Discard - just close without saving
         }
@@ -312,8 +314,9 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
 
             if (result == true)
             {
-                // User clicked Save All
+                // User clicked Save All; keep the tabs when a save failed
                 await SaveAllTabsAsync();
+                if (HasUnsavedChanges()) return;
             }
             // If result is false, user clicked Discard All - just close without saving
         }
@@ -329,8 +332,8 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
     {
         if (_currentEditor != null && ActiveTab != null && !IsReadOnly)
         {
-            await _currentEditor.SaveAsync();
-            MarkSaved(ActiveTab);
+            if (await _currentEditor.SaveAsync())
+                MarkSaved(ActiveTab);
         }
     }
 
@@ -361,8 +364,15 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         }
         else if (!IsReadOnly && _modifiedContent.TryGetValue(tab.Path, out var content))
         {
-            await GitFs.WriteAllTextAsync(tab.Path, content);
-            MarkSaved(tab);
+            try
+            {
+                await GitFs.WriteAllTextAsync(tab.Path, content);
+                MarkSaved(tab);
+            }
+            catch (Exception ex)
+            {
+                Snackbar.Add($"Could not save {tab.FileName}: {ex.Message}", Severity.Error);
+            }
         }
     }
 

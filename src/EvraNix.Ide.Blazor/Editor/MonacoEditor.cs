@@ -54,6 +54,9 @@ public class MonacoEditor : ComponentBase, IDisposable
     [Inject]
     private IJSRuntime JSRuntime { get; set; } = default!;
 
+    [Inject]
+    private ISnackbar Snackbar { get; set; } = default!;
+
     private string _editorId = $"monaco-{Guid.NewGuid():N}";
     private StandaloneCodeEditor? _editor;
     private string _originalContent = string.Empty;
@@ -403,8 +406,8 @@ public class MonacoEditor : ComponentBase, IDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // Backup sync: if editor exists but content wasn't set, set it now
-        if (_isInitialized && !_isBinaryFile && !_isImageFile &&
+        // Backup sync: if editor exists but content wasn't set, set it now (not once the user has edited it)
+        if (_isInitialized && !IsModified && !_isBinaryFile && !_isImageFile &&
             !string.IsNullOrEmpty(_originalContent))
         {
             await SyncContentToEditor();
@@ -534,6 +537,13 @@ public class MonacoEditor : ComponentBase, IDisposable
 
     private async Task InitializeCSharpIntellisenseAsync()
     {
+        if (_intellisenseInitialized)
+        {
+            // The providers are registered already; only the new editor needs its options
+            await _intellisenseModule!.InvokeVoidAsync("enableSuggestDetails", _editorId);
+            return;
+        }
+
         // Get services from DI
         _languageService = ServiceProvider.GetService(typeof(ICSharpLanguageService)) as ICSharpLanguageService;
         _projectManager = ServiceProvider.GetService(typeof(IRoslynProjectManager)) as IRoslynProjectManager;
@@ -637,10 +647,11 @@ public class MonacoEditor : ComponentBase, IDisposable
         }
     }
 
-    public async Task SaveAsync()
+    /// <summary>Writes the editor's text to the file; false when nothing was written.</summary>
+    public async Task<bool> SaveAsync()
     {
         if (Path == null || IsReadOnly || _editor == null)
-            return;
+            return false;
 
         try
         {
@@ -649,10 +660,12 @@ public class MonacoEditor : ComponentBase, IDisposable
             _originalContent = content;
             IsModified = false;
             StateHasChanged();
+            return true;
         }
         catch (Exception ex)
         {
-            _errorMessage = ex.Message;
+            Snackbar.Add($"Could not save {FileName}: {ex.Message}", Severity.Error);
+            return false;
         }
     }
 
