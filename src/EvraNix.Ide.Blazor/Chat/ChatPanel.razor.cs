@@ -50,7 +50,7 @@ public class ChatPanel : ComponentBase, IDisposable
         builder.AddAttribute(4, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenComponent<VirtualizedChatView<ChatMessage>>(5);
-            content.AddComponentParameter(6, "Items", (IReadOnlyList<ChatMessage>)_session!.Messages);
+            content.AddComponentParameter(6, "Items", _session!.Messages);
             content.AddAttribute(7, "ChildContent", (RenderFragment<ChatMessage>)(msg => message =>
             {
                 message.OpenComponent<ChatMessageView>(8);
@@ -64,8 +64,8 @@ public class ChatPanel : ComponentBase, IDisposable
                 content.OpenElement(10, "div");
                 content.AddAttribute(11, "style", "padding: 8px 12px; border-top: 1px solid var(--mud-palette-divider);");
                 content.OpenComponent<MudChip<string>>(12);
-                content.AddComponentParameter(13, "Size", (Size?)Size.Small);
-                content.AddComponentParameter(14, "Color", (Color?)Color.Info);
+                content.AddComponentParameter(13, "Size", Size.Small);
+                content.AddComponentParameter(14, "Color", Color.Info);
                 content.AddComponentParameter(15, "OnClose",
                     EventCallback.Factory.Create<MudChip<string>>(this, ClearSelectedFile));
                 content.AddAttribute(16, "ChildContent", (RenderFragment)(chip =>

@@ -34,9 +34,9 @@ public class ToolInvocationBubble : ComponentBase
             var tool = _message.ToolInvocations[0];
 
             builder.OpenComponent<MudChip<string>>(2);
-            builder.AddComponentParameter(3, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(4, "Color", (Color?)(tool.Error != null ? Color.Error : Color.Default));
-            builder.AddComponentParameter(5, "Variant", (Variant?)Variant.Outlined);
+            builder.AddComponentParameter(3, "Size", Size.Small);
+            builder.AddComponentParameter(4, "Color", tool.Error != null ? Color.Error : Color.Default);
+            builder.AddComponentParameter(5, "Variant", Variant.Outlined);
             builder.AddComponentParameter(6, "Icon", ToolIcon);
             builder.AddComponentParameter(7, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ShowToolDetails(tool)));
             builder.AddComponentParameter(8, "Style", "cursor: pointer;");
@@ -77,9 +77,9 @@ public class ToolInvocationBubble : ComponentBase
             var hasErrors = _message.ToolInvocations.Any(t => t.Error != null);
 
             builder.OpenComponent<MudChip<string>>(24);
-            builder.AddComponentParameter(25, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(26, "Color", (Color?)(hasErrors ? Color.Warning : Color.Default));
-            builder.AddComponentParameter(27, "Variant", (Variant?)Variant.Outlined);
+            builder.AddComponentParameter(25, "Size", Size.Small);
+            builder.AddComponentParameter(26, "Color", hasErrors ? Color.Warning : Color.Default);
+            builder.AddComponentParameter(27, "Variant", Variant.Outlined);
             builder.AddComponentParameter(28, "Icon", ToolIcon);
             builder.AddComponentParameter(29, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, TogglePopover));
             builder.AddComponentParameter(30, "Style", "cursor: pointer;");

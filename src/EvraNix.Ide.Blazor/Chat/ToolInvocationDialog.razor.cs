@@ -19,7 +19,7 @@ public class ToolInvocationDialog : ComponentBase
         {
             title.OpenComponent<MudStack>(2);
             title.AddComponentParameter(3, "Row", true);
-            title.AddComponentParameter(4, "AlignItems", (AlignItems?)AlignItems.Center);
+            title.AddComponentParameter(4, "AlignItems", AlignItems.Center);
             title.AddComponentParameter(5, "Spacing", 2);
             title.AddAttribute(6, "ChildContent", (RenderFragment)(row =>
             {
@@ -35,8 +35,8 @@ public class ToolInvocationDialog : ComponentBase
                 if (Tool.Duration.HasValue)
                 {
                     row.OpenComponent<MudChip<string>>(14);
-                    row.AddComponentParameter(15, "Size", (Size?)Size.Small);
-                    row.AddComponentParameter(16, "Variant", (Variant?)Variant.Outlined);
+                    row.AddComponentParameter(15, "Size", Size.Small);
+                    row.AddComponentParameter(16, "Variant", Variant.Outlined);
                     row.AddAttribute(17, "ChildContent", (RenderFragment)(chip => chip.AddContent(18, FormatDuration(Tool.Duration.Value))));
                     row.CloseComponent();
                 }
@@ -44,16 +44,16 @@ public class ToolInvocationDialog : ComponentBase
                 if (Tool.Error != null)
                 {
                     row.OpenComponent<MudChip<string>>(19);
-                    row.AddComponentParameter(20, "Size", (Size?)Size.Small);
-                    row.AddComponentParameter(21, "Color", (Color?)Color.Error);
+                    row.AddComponentParameter(20, "Size", Size.Small);
+                    row.AddComponentParameter(21, "Color", Color.Error);
                     row.AddAttribute(22, "ChildContent", (RenderFragment)(chip => chip.AddContent(23, "Failed")));
                     row.CloseComponent();
                 }
                 else
                 {
                     row.OpenComponent<MudChip<string>>(24);
-                    row.AddComponentParameter(25, "Size", (Size?)Size.Small);
-                    row.AddComponentParameter(26, "Color", (Color?)Color.Success);
+                    row.AddComponentParameter(25, "Size", Size.Small);
+                    row.AddComponentParameter(26, "Color", Color.Success);
                     row.AddAttribute(27, "ChildContent", (RenderFragment)(chip => chip.AddContent(28, "OK")));
                     row.CloseComponent();
                 }

@@ -69,8 +69,8 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         if (_openTabs.Count == 0)
         {
             builder.OpenComponent<MudStack>(5);
-            builder.AddComponentParameter(6, "AlignItems", (AlignItems?)AlignItems.Center);
-            builder.AddComponentParameter(7, "Justify", (Justify?)Justify.Center);
+            builder.AddComponentParameter(6, "AlignItems", AlignItems.Center);
+            builder.AddComponentParameter(7, "Justify", Justify.Center);
             builder.AddComponentParameter(8, "Style", "height: 100%;");
             builder.AddAttribute(9, "ChildContent", (RenderFragment)(emptyContent =>
             {
@@ -114,7 +114,7 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
             foreach (var tab in _openTabs)
             {
                 tabs.OpenComponent<MudTabPanel>(38);
-                tabs.AddComponentParameter(39, "ID", (object)tab.Path.ToString());
+                tabs.AddComponentParameter(39, "ID", tab.Path.ToString());
                 tabs.AddAttribute(40, "TabContent", (RenderFragment)(header => BuildTabHeader(header, tab)));
                 tabs.CloseComponent();
             }
@@ -127,7 +127,7 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         if (ActiveTab != null)
         {
             builder.OpenComponent<MonacoEditor>(67);
-            builder.AddComponentParameter(68, "Path", (GitPath?)ActiveTab.Path);
+            builder.AddComponentParameter(68, "Path", ActiveTab.Path);
             builder.AddComponentParameter(69, "IsReadOnly", IsReadOnly);
             builder.AddComponentParameter(70, "OnContentModified", EventCallback.Factory.Create<string>(this, (string content) => OnTabContentModified(ActiveTab!, content)));
             builder.AddComponentParameter(72, "ModifiedContent", _modifiedContent.GetValueOrDefault(ActiveTab.Path));

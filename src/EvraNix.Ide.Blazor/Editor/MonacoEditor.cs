@@ -112,8 +112,8 @@ public class MonacoEditor : ComponentBase, IDisposable
         else if (!Path.HasValue)
         {
             builder.OpenComponent<MudStack>(8);
-            builder.AddComponentParameter(9, nameof(MudStack.AlignItems), (AlignItems?)AlignItems.Center);
-            builder.AddComponentParameter(10, nameof(MudStack.Justify), (Justify?)Justify.Center);
+            builder.AddComponentParameter(9, nameof(MudStack.AlignItems), AlignItems.Center);
+            builder.AddComponentParameter(10, nameof(MudStack.Justify), Justify.Center);
             builder.AddComponentParameter(11, nameof(MudStack.Style), "height: 100%;");
             builder.AddComponentParameter(12, nameof(MudStack.ChildContent), (RenderFragment)(b =>
             {
@@ -134,8 +134,8 @@ public class MonacoEditor : ComponentBase, IDisposable
         else if (_isBinaryFile)
         {
             builder.OpenComponent<MudStack>(13);
-            builder.AddComponentParameter(14, nameof(MudStack.AlignItems), (AlignItems?)AlignItems.Center);
-            builder.AddComponentParameter(15, nameof(MudStack.Justify), (Justify?)Justify.Center);
+            builder.AddComponentParameter(14, nameof(MudStack.AlignItems), AlignItems.Center);
+            builder.AddComponentParameter(15, nameof(MudStack.Justify), Justify.Center);
             builder.AddComponentParameter(16, nameof(MudStack.Class), "pa-4");
             builder.AddComponentParameter(17, nameof(MudStack.Style), "height: 100%;");
             builder.AddComponentParameter(18, nameof(MudStack.ChildContent), (RenderFragment)(b =>
@@ -162,8 +162,8 @@ public class MonacoEditor : ComponentBase, IDisposable
         else if (_isImageFile)
         {
             builder.OpenComponent<MudStack>(19);
-            builder.AddComponentParameter(20, nameof(MudStack.AlignItems), (AlignItems?)AlignItems.Center);
-            builder.AddComponentParameter(21, nameof(MudStack.Justify), (Justify?)Justify.Center);
+            builder.AddComponentParameter(20, nameof(MudStack.AlignItems), AlignItems.Center);
+            builder.AddComponentParameter(21, nameof(MudStack.Justify), Justify.Center);
             builder.AddComponentParameter(22, nameof(MudStack.Class), "pa-4");
             builder.AddComponentParameter(23, nameof(MudStack.Style), "height: 100%; overflow: auto;");
             builder.AddComponentParameter(24, nameof(MudStack.ChildContent), (RenderFragment)(b =>

@@ -48,7 +48,7 @@ public class CommitDialog : ComponentBase
         {
             title.OpenComponent<MudStack>(2);
             title.AddAttribute(3, "Row", true);
-            title.AddAttribute(4, "AlignItems", (AlignItems?)AlignItems.Center);
+            title.AddAttribute(4, "AlignItems", AlignItems.Center);
             title.AddAttribute(5, "Spacing", 2);
             title.AddAttribute(6, "ChildContent", (RenderFragment)(row =>
             {
@@ -158,8 +158,8 @@ public class CommitDialog : ComponentBase
         {
             paper.OpenComponent<MudStack>(5);
             paper.AddAttribute(6, "Row", true);
-            paper.AddAttribute(7, "AlignItems", (AlignItems?)AlignItems.Center);
-            paper.AddAttribute(8, "Justify", (Justify?)Justify.SpaceBetween);
+            paper.AddAttribute(7, "AlignItems", AlignItems.Center);
+            paper.AddAttribute(8, "Justify", Justify.SpaceBetween);
             paper.AddAttribute(9, "Class", "mb-2");
             paper.AddAttribute(10, "ChildContent", (RenderFragment)(header =>
             {
@@ -213,19 +213,19 @@ public class CommitDialog : ComponentBase
                 foreach (var change in _unstagedChanges)
                 {
                     list.OpenComponent<MudListItem<GitChangeEntry>>(41);
-                    list.AddAttribute(42, "Dense", (bool?)true);
+                    list.AddAttribute(42, "Dense", true);
                     list.AddAttribute(43, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<MudStack>(44);
                         item.AddAttribute(45, "Row", true);
-                        item.AddAttribute(46, "AlignItems", (AlignItems?)AlignItems.Center);
-                        item.AddAttribute(47, "Justify", (Justify?)Justify.SpaceBetween);
+                        item.AddAttribute(46, "AlignItems", AlignItems.Center);
+                        item.AddAttribute(47, "Justify", Justify.SpaceBetween);
                         item.AddAttribute(48, "Style", "width: 100%;");
                         item.AddAttribute(49, "ChildContent", (RenderFragment)(row =>
                         {
                             row.OpenComponent<MudStack>(50);
                             row.AddAttribute(51, "Row", true);
-                            row.AddAttribute(52, "AlignItems", (AlignItems?)AlignItems.Center);
+                            row.AddAttribute(52, "AlignItems", AlignItems.Center);
                             row.AddAttribute(53, "Spacing", 1);
                             row.AddAttribute(54, "ChildContent", (RenderFragment)(entry =>
                             {
@@ -295,8 +295,8 @@ public class CommitDialog : ComponentBase
         {
             paper.OpenComponent<MudStack>(5);
             paper.AddAttribute(6, "Row", true);
-            paper.AddAttribute(7, "AlignItems", (AlignItems?)AlignItems.Center);
-            paper.AddAttribute(8, "Justify", (Justify?)Justify.SpaceBetween);
+            paper.AddAttribute(7, "AlignItems", AlignItems.Center);
+            paper.AddAttribute(8, "Justify", Justify.SpaceBetween);
             paper.AddAttribute(9, "Class", "mb-2");
             paper.AddAttribute(10, "ChildContent", (RenderFragment)(header =>
             {
@@ -351,19 +351,19 @@ public class CommitDialog : ComponentBase
                 foreach (var change in _stagedChanges)
                 {
                     list.OpenComponent<MudListItem<GitChangeEntry>>(42);
-                    list.AddAttribute(43, "Dense", (bool?)true);
+                    list.AddAttribute(43, "Dense", true);
                     list.AddAttribute(44, "ChildContent", (RenderFragment)(item =>
                     {
                         item.OpenComponent<MudStack>(45);
                         item.AddAttribute(46, "Row", true);
-                        item.AddAttribute(47, "AlignItems", (AlignItems?)AlignItems.Center);
-                        item.AddAttribute(48, "Justify", (Justify?)Justify.SpaceBetween);
+                        item.AddAttribute(47, "AlignItems", AlignItems.Center);
+                        item.AddAttribute(48, "Justify", Justify.SpaceBetween);
                         item.AddAttribute(49, "Style", "width: 100%;");
                         item.AddAttribute(50, "ChildContent", (RenderFragment)(row =>
                         {
                             row.OpenComponent<MudStack>(51);
                             row.AddAttribute(52, "Row", true);
-                            row.AddAttribute(53, "AlignItems", (AlignItems?)AlignItems.Center);
+                            row.AddAttribute(53, "AlignItems", AlignItems.Center);
                             row.AddAttribute(54, "Spacing", 1);
                             row.AddAttribute(55, "ChildContent", (RenderFragment)(entry =>
                             {

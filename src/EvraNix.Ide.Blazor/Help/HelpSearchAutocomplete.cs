@@ -32,7 +32,7 @@ public class HelpSearchAutocomplete : ComponentBase
         builder.AddComponentParameter(7, "Adornment", Adornment.Start);
         builder.AddComponentParameter(8, "DebounceInterval", 250);
         builder.AddComponentParameter(9, "MinCharacters", 2);
-        builder.AddComponentParameter(10, "MaxItems", (int?)30);
+        builder.AddComponentParameter(10, "MaxItems", 30);
         builder.AddComponentParameter(11, "Dense", true);
         builder.AddComponentParameter(12, "Immediate", true);
         builder.AddComponentParameter(13, "ResetValueOnEmptyText", true);

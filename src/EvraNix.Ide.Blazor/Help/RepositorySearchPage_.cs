@@ -156,7 +156,7 @@ public partial class RepositorySearchPage : Microsoft.AspNetCore.Components.Comp
                         __builder3.OpenComponent<MudBlazor.MudExpansionPanel>(76);
                         __builder3.AddComponentParameter(77, "Text", "README");
                         __builder3.AddComponentParameter(78, "IsInitiallyExpanded", "false");
-                        __builder3.AddComponentParameter(79, "MaxHeight", (int?)500);
+                        __builder3.AddComponentParameter(79, "MaxHeight", 500);
                         __builder3.AddAttribute(80, "ChildContent", (RenderFragment)((__builder4) => {
                             __builder4.OpenComponent<MudBlazor.MudMarkdown>(81);
                             __builder4.AddComponentParameter(82, "Value", _readmeContent);

@@ -30,7 +30,7 @@ public class IndexingActivityPanel : ComponentBase, IDisposable
     {
         builder.OpenComponent<MudStack>(10);
         builder.AddComponentParameter(11, "Row", true);
-        builder.AddComponentParameter(12, "AlignItems", (AlignItems?)AlignItems.Center);
+        builder.AddComponentParameter(12, "AlignItems", AlignItems.Center);
         builder.AddComponentParameter(13, "Spacing", 2);
         builder.AddComponentParameter(14, "ChildContent", (RenderFragment)(row =>
         {
@@ -48,9 +48,9 @@ public class IndexingActivityPanel : ComponentBase, IDisposable
             row.CloseComponent();
 
             row.OpenComponent<MudChip<string>>(23);
-            row.AddComponentParameter(24, "Size", (Size?)Size.Small);
-            row.AddComponentParameter(25, "Variant", (Variant?)Variant.Text);
-            row.AddComponentParameter(26, "Color", (MudBlazor.Color?)MudBlazor.Color.Default);
+            row.AddComponentParameter(24, "Size", Size.Small);
+            row.AddComponentParameter(25, "Variant", Variant.Text);
+            row.AddComponentParameter(26, "Color", MudBlazor.Color.Default);
             row.AddComponentParameter(27, "ChildContent", (RenderFragment)(chip =>
             {
                 chip.AddContent(28, Store.Items.Count);
@@ -150,18 +150,18 @@ public class IndexingActivityPanel : ComponentBase, IDisposable
 
         builder.OpenElement(84, "td");
         builder.OpenComponent<MudChip<string>>(85);
-        builder.AddComponentParameter(86, "Size", (Size?)Size.Small);
-        builder.AddComponentParameter(87, "Variant", (Variant?)Variant.Outlined);
-        builder.AddComponentParameter(88, "Color", (MudBlazor.Color?)(a.Toolchain == "win" ? MudBlazor.Color.Info : MudBlazor.Color.Tertiary));
+        builder.AddComponentParameter(86, "Size", Size.Small);
+        builder.AddComponentParameter(87, "Variant", Variant.Outlined);
+        builder.AddComponentParameter(88, "Color", a.Toolchain == "win" ? MudBlazor.Color.Info : MudBlazor.Color.Tertiary);
         builder.AddComponentParameter(89, "ChildContent", (RenderFragment)(chip => chip.AddContent(90, a.Toolchain)));
         builder.CloseComponent();
         builder.CloseElement();
 
         builder.OpenElement(91, "td");
         builder.OpenComponent<MudChip<string>>(92);
-        builder.AddComponentParameter(93, "Size", (Size?)Size.Small);
-        builder.AddComponentParameter(94, "Variant", (Variant?)Variant.Filled);
-        builder.AddComponentParameter(95, "Color", (MudBlazor.Color?)OutcomeColor(a.Outcome));
+        builder.AddComponentParameter(93, "Size", Size.Small);
+        builder.AddComponentParameter(94, "Variant", Variant.Filled);
+        builder.AddComponentParameter(95, "Color", OutcomeColor(a.Outcome));
         builder.AddComponentParameter(96, "Icon", OutcomeIcon(a.Outcome));
         builder.AddComponentParameter(97, "ChildContent", (RenderFragment)(chip => chip.AddContent(98, a.Outcome)));
         builder.CloseComponent();
