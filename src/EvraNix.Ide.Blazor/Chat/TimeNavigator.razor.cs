@@ -39,7 +39,7 @@ public partial class TimeNavigator : ComponentBase
     [Parameter]
     public EventCallback<DateTimeOffset> OnJumpToTime { get; set; }
 
-    private bool _hasDataYear(int year) => Index?.GetMonthsWithData(year).Any() ?? false;
+    private bool YearHasData(int year) => Index?.GetMonthsWithData(year).Any() ?? false;
 
     private void OnTriggerHover()
     {
