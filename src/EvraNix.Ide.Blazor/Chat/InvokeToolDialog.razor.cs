@@ -54,7 +54,7 @@ namespace EvraNix.Ide.Blazor.Chat
                 stack.OpenComponent<MudText>( 5 );
                 stack.AddComponentParameter( 6, "Typo", Typo.body2 );
                 stack.AddComponentParameter( 7, "Style", "opacity: 0.7;" );
-                stack.AddAttribute( 8, "ChildContent", (RenderFragment)( t => t.AddContent( 9, ((AITool)Function).Description ) ) );
+                stack.AddAttribute( 8, "ChildContent", (RenderFragment)( t => t.AddContent( 9, Function.Description ) ) );
                 stack.CloseComponent();
 
                 if ( _parameters.Count == 0 )
@@ -158,7 +158,7 @@ namespace EvraNix.Ide.Blazor.Chat
             try
             {
                 var ctx = new ToolInvocationContext( ChatId, null, "manual" );
-                var result = await Invoker.InvokeAsync( ((AITool)Function).Name, _args, ctx );
+                var result = await Invoker.InvokeAsync( Function.Name, _args, ctx );
                 _resultJson = result == null
                     ? "null"
                     : JsonSerializer.Serialize( result, s_resultJsonOptions );
