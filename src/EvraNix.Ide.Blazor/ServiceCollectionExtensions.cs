@@ -26,7 +26,7 @@ public static class ServiceCollectionExtensions
 
     public static IServiceCollection RegisterShortcut(this IServiceCollection services, string shortcut)
     {
-        services.AddSingleton(new ShortcutRegistration((ShortcutDefinition)shortcut));
+        services.AddSingleton(new ShortcutRegistration(shortcut));
         return services;
     }
 }

@@ -39,8 +39,7 @@ public class ShortcutHost : ComponentBase, IAsyncDisposable
     {
         InvokeAsync(() =>
         {
-            var shortcut = (ShortcutDefinition)shortcutName;
-            EventAggregator.GetEvent<ShortcutFired>().Publish(new ShortcutFired { Shortcut = shortcut });
+            EventAggregator.GetEvent<ShortcutFired>().Publish(new ShortcutFired { Shortcut = shortcutName });
         });
     }
 
