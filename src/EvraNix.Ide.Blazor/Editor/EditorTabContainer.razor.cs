@@ -102,7 +102,7 @@ public class EditorTabContainer : ComponentBase, IAsyncDisposable
         builder.AddComponentParameter(30, "Elevation", 0);
         builder.AddComponentParameter(31, "Rounded", false);
         builder.AddComponentParameter(32, "ApplyEffectsToContainer", true);
-        builder.AddComponentParameter(33, "PanelClass", "editor-tab-panel");
+        builder.AddComponentParameter(33, "TabPanelsClass", "editor-tab-panel");
         builder.AddComponentParameter(34, "Class", "editor-tabs");
         builder.AddComponentParameter(35, "ActivePanelIndex", _activeTabIndex);
         builder.AddComponentParameter(36, "ActivePanelIndexChanged", EventCallback.Factory.Create<int>(this, (int value) =>
