@@ -81,7 +81,11 @@ public class GitTests : IdeTestContext
         }));
 
         provider.WaitForAssertion(() => Assert.Contains("Unstaged Changes (2)", provider.Markup));
-        provider.FindAll("button").First(b => b.TextContent.Contains("Stage All")).Click();
+        provider.Find("input[type=checkbox]").Change(true);
+        provider.WaitForIdle().Find("button[title='Stage']").Click();
+        provider.WaitForAssertion(() => Assert.Contains("Staged Changes (1)", provider.Markup));
+        Assert.DoesNotContain("Stage Selected", provider.Markup);
+        provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Stage All")).Click();
         provider.WaitForAssertion(() => Assert.Contains("Staged Changes (2)", provider.Markup));
         provider.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Unstage All")).Click();
         provider.WaitForAssertion(() => Assert.Contains("Unstaged Changes (2)", provider.Markup));
@@ -119,6 +123,7 @@ public class GitTests : IdeTestContext
         provider.FindAll("button").First(b => b.TextContent.Contains("Commit & Push")).Click();
 
         provider.WaitForAssertion(() => Assert.Contains("Commit succeeded but push failed:", provider.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains("Staged Changes (0)", provider.Markup);
         Assert.Equal("Change", Git.Run(repo.LocalPath!, "log", "-1", "--format=%s").Trim());
     }
 
@@ -144,6 +149,10 @@ public class GitTests : IdeTestContext
         history.WaitForAssertion(() => Assert.False(File.Exists(Path.Combine(repo.LocalPath!, "untracked.txt"))));
         Assert.Equal("# Demo\n", File.ReadAllText(Path.Combine(repo.LocalPath!, "README.md")));
         Assert.Equal(GitRepoStatus.Cloned, repo.Status);
+
+        history.Render(p => p.Add(c => c.LocalPath, null));
+        history.WaitForIdle().FindAll("button").First(b => b.TextContent.Contains("Discard All")).Click();
+        history.WaitForAssertion(() => Assert.Contains("No commits found", history.Markup));
     }
 
     [Fact]
@@ -191,6 +200,8 @@ public class GitTests : IdeTestContext
 
         Assert.Equal(repo.Id + (RelativePath)"src/App.cs", selected!.Path);
         Assert.Equal(selected.Path, bound);
+        explorer.Render(p => p.Add(c => c.RepositoryId, GitRepositoryId.FromPath(Temp.Path)));
+        Assert.Empty(explorer.FindAll(".file-tree-node"));
     }
 
     [Fact]

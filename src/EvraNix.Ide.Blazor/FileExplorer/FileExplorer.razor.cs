@@ -34,7 +34,8 @@ public partial class FileExplorer : IDisposable
             return;
         _loaded = RepositoryId;
         _changes?.Dispose();
-        _root = Repositories.GetById(RepositoryId)?.LocalPath;
+        _roots = new();
+        _root = Repositories.GetById(RepositoryId)?.LocalPath?.Value;
         if (_root == null)
             return;
         await RefreshStatusesAsync();

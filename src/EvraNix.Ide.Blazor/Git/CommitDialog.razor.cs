@@ -490,6 +490,7 @@ public class CommitDialog : ComponentBase
             {
                 FilePaths = new RelativePath[] { (RelativePath)filePath }.ToImmutableArray()
             });
+            _selectedUnstaged.Remove(filePath);
 
             // Refresh from service
             await LoadChangesAsync();
@@ -652,6 +653,7 @@ public class CommitDialog : ComponentBase
                 }
                 catch (Exception pushEx)
                 {
+                    await LoadChangesAsync();
                     _errorMessage = $"Commit succeeded but push failed: {pushEx.Message}";
                     return;
                 }

@@ -48,7 +48,11 @@ public partial class CommitHistory : ComponentBase
     private async Task RefreshAsync()
     {
         if (string.IsNullOrEmpty(LocalPath))
+        {
+            _commits = Array.Empty<GitCommitEntry>();
+            _isLoading = false;
             return;
+        }
 
         _isLoading = true;
         _errorMessage = null;
