@@ -240,6 +240,7 @@ public class IndexTests : IdeTestContext
 
         panel.WaitForAssertion(() => Assert.Contains("Version=\"1.10.0\"", File.ReadAllText(Path.Combine(folder, "App/App.csproj"))));
         panel.WaitForAssertion(() => Assert.Contains("up to date", panel.FindAll("tr").First(r => r.TextContent.Contains("Acme.Lib")).TextContent));
+        Assert.False(panel.FindComponents<MudCheckBox<bool>>()[1].Instance.Value);
     }
 
     [Fact]

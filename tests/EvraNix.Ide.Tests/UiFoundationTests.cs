@@ -80,7 +80,7 @@ public class UiFoundationTests : IdeTestContext
         Assert.Contains("\"key\":\"f\",\"ctrl\":true,\"shift\":false", System.Text.Json.JsonSerializer.Serialize(register.Arguments[1]));
         host.Instance.OnShortcutFired("Ctrl+F");
         overlay.WaitForAssertion(() => Assert.NotNull(overlay.Find(".search-overlay-panel")));
-        host.Instance.OnShortcutFired("Ctrl+F");
+        host.Instance.OnShortcutFired("ctrl + f");
         overlay.WaitForAssertion(() => Assert.Empty(overlay.FindAll(".search-overlay-panel")));
     }
 

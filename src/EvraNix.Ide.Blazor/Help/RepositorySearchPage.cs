@@ -94,22 +94,28 @@ partial class RepositorySearchPage
         _typeFilter = string.Empty;
         _loadedRepoName = repoName;
 
-        await Task.Run(() =>
+        var (selectedRepo, repoSymbols, readmeContent) = await Task.Run(() =>
         {
-            _selectedRepo = IndexDb.GetRepository(repoName);
-            _repoSymbols = IndexDb.GetSymbolsByRepository(repoName);
+            var selectedRepo = IndexDb.GetRepository(repoName);
+            var repoSymbols = IndexDb.GetSymbolsByRepository(repoName);
 
             // Load the README if the repository has one
-            _readmeContent = null;
-            if (_selectedRepo?.ReadmePath is { } readmePath && File.Exists(readmePath))
+            string? readmeContent = null;
+            if (selectedRepo?.ReadmePath is { } readmePath && File.Exists(readmePath))
             {
                 try
                 {
-                    _readmeContent = File.ReadAllText(readmePath);
+                    readmeContent = File.ReadAllText(readmePath);
                 }
                 catch { /* no permissions or format issues */ }
             }
+            return (selectedRepo, repoSymbols, readmeContent);
         });
+
+        // A later pick (or a cleared one) has taken over while this one loaded
+        if (_loadedRepoName != repoName)
+            return;
+        (_selectedRepo, _repoSymbols, _readmeContent) = (selectedRepo, repoSymbols, readmeContent);
     }
 
     private void SelectRepo(string repoName)

@@ -662,6 +662,7 @@ public class NugetPackagesPanel : ComponentBase
     private void LoadData()
     {
         _loading = true;
+        _allSelected = false;
         try
         {
             _groups = Db.GetAllReferencedPackages()

@@ -65,5 +65,9 @@ public readonly record struct ShortcutDefinition(
         return true;
     }
 
+    public bool Equals(ShortcutDefinition other) => (Key, Ctrl, Shift, Alt) == (other.Key, other.Ctrl, other.Shift, other.Alt);
+
+    public override int GetHashCode() => HashCode.Combine(Key, Ctrl, Shift, Alt);
+
     public override string ToString() => Name;
 }
