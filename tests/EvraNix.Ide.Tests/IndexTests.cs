@@ -27,6 +27,7 @@ public class IndexTests : IdeTestContext
             public string Name { get; init; } = "";
 
             private void Hidden() { }
+            int _count;
         }
 
         public record struct Point(int X, int Y);
@@ -69,6 +70,8 @@ public class IndexTests : IdeTestContext
         var greeter = db.LookupByFullName("Lib.Greeter").Single();
         Assert.Equal(("Greets people by Name.", 4, "Acme.Lib"), (greeter.Documentation, greeter.SourceLine, greeter.PackageName));
         Assert.Equal(["Greet method", "Name property"], db.GetMembers(greeter.Id).Select(m => $"{m.Name} {m.Kind}").Order());
+        Assert.Equal("int X { get; set; }", db.GetMembers(db.LookupByFullName("Lib.Point").Single().Id)[0].Signature);
+        Assert.Contains(PackageTypeReader.Read("Humanizer.Core", "3.0.10")!, t => t.FullName == "Humanizer.TimeOnlyToClockNotationExtensions");
         Assert.Equal(new SymbolIndexDb.RepositoryRow("lib", folder, Path.Combine(Temp.Path, "lib-origin.git"), Path.Combine(folder, "README.md")), db.GetRepository("lib"));
         Assert.Null(db.LookupByFullName("Markdig.Markdown").Single().SourceFile);
         Assert.Contains("markdown", db.LookupByFullName("Markdig.Markdown").Single().Documentation, StringComparison.OrdinalIgnoreCase);

@@ -31,7 +31,7 @@ public static class PackageTypeReader
         var name = Path.GetFileName(folder);
         if (name.StartsWith("netstandard") && double.TryParse(name["netstandard".Length..], System.Globalization.CultureInfo.InvariantCulture, out var standard))
             return 100 + standard;
-        if (name.StartsWith("net") && double.TryParse(name[3..].Split('-')[0], System.Globalization.CultureInfo.InvariantCulture, out var net) && net < 100)
+        if (name.StartsWith("net") && double.TryParse(name[3..].Split('-')[0], System.Globalization.CultureInfo.InvariantCulture, out var net) && net < 100 && name.Contains('.'))
             return 1000 + net;
         return 0;
     }

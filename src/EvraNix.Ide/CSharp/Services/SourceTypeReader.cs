@@ -67,9 +67,9 @@ public static partial class SourceTypeReader
         void Add(SyntaxNode node, string name, string kind, string signature, MemberDeclarationSyntax documented) =>
             members.Add(new IndexedMember(name, kind, signature, Summary(documented), sourceFile, node.GetLocation().GetLineSpan().StartLinePosition.Line + 1));
 
-        if (declaration is RecordDeclarationSyntax { ParameterList: { } positional })
+        if (declaration is RecordDeclarationSyntax { ParameterList: { } positional } record)
             foreach (var p in positional.Parameters)
-                members.Add(new IndexedMember(p.Identifier.Text, "property", $"{p.Type} {p.Identifier} {{ get; init; }}", null, sourceFile,
+                members.Add(new IndexedMember(p.Identifier.Text, "property", $"{p.Type} {p.Identifier} {{ get; {(record.ClassOrStructKeyword.IsKind(SyntaxKind.StructKeyword) && !record.Modifiers.Any(SyntaxKind.ReadOnlyKeyword) ? "set" : "init")}; }}", null, sourceFile,
                     p.GetLocation().GetLineSpan().StartLinePosition.Line + 1));
         if (declaration is EnumDeclarationSyntax enumeration)
             foreach (var value in enumeration.Members)
@@ -118,7 +118,10 @@ public static partial class SourceTypeReader
         return members;
     }
 
-    private static bool IsPrivate(MemberDeclarationSyntax member) => member.Modifiers.Any(SyntaxKind.PrivateKeyword);
+    // A member of a class, struct or record with no access modifier is private too.
+    private static bool IsPrivate(MemberDeclarationSyntax member) => member.Modifiers.Any(SyntaxKind.PrivateKeyword)
+        || member.Parent is TypeDeclarationSyntax and not InterfaceDeclarationSyntax
+            && !member.Modifiers.Any(m => m.IsKind(SyntaxKind.PublicKeyword) || m.IsKind(SyntaxKind.ProtectedKeyword) || m.IsKind(SyntaxKind.InternalKeyword));
 
     private static string? Accessors(AccessorListSyntax? accessors) =>
         accessors == null ? null : "{ " + string.Concat(accessors.Accessors.Select(a => $"{a.Modifiers.ToString()} {a.Keyword.Text}; ".TrimStart())) + "}";
