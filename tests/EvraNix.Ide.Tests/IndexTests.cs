@@ -10,6 +10,7 @@ using EvraNix.Ide.Indexing;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
+using MudBlazor.Extensions;
 
 namespace EvraNix.Ide.Tests;
 
@@ -243,7 +244,7 @@ public class IndexTests : IdeTestContext
 
         panel.WaitForAssertion(() => Assert.Contains("Version=\"1.10.0\"", File.ReadAllText(Path.Combine(folder, "App/App.csproj"))));
         panel.WaitForAssertion(() => Assert.Contains("up to date", panel.FindAll("tr").First(r => r.TextContent.Contains("Acme.Lib")).TextContent));
-        Assert.False(panel.FindComponents<MudCheckBox<bool>>()[1].Instance.Value);
+        Assert.False(panel.FindComponents<MudCheckBox<bool>>()[1].Instance.GetState(x => x.Value));
     }
 
     [Fact]
